@@ -6,12 +6,12 @@ namespace SOLVEREN
     {
         // Communicate scan progress to Solveren Kernel
         // Komunikace postupu skenovani do Ekrn
-        public static void ReportScanProgress(uint percent, string target)
+        public static void ReportScanProgress(uint percent, string target = null)
         {
             // Report type is always added first, followed by the progress attributes.
             var attrs = new RawPacket();
 
-            attrs.AddAttributeDword(SBC.ONDEMAND_REPORT_TYPE, (uint)ReportType.PROGRESS);
+            attrs.AddAttributeDword(SBC.ONDEMAND_REPORT_TYPE, (uint)REPORT_TYPE.PROGRESS);
             attrs.AddAttributeDword(SBC.ONDEMAND_REPORT_PROGRESS, percent);
             if (target != null)
             {
@@ -37,7 +37,7 @@ namespace SOLVEREN
                 attrs.AddAllAttributesFrom(rawAdditionalData);
             }
 
-            attrs.AddAttributeDword(SBC.ONDEMAND_REPORT_TYPE, (uint)ReportType.ERROR);
+            attrs.AddAttributeDword(SBC.ONDEMAND_REPORT_TYPE, (uint)REPORT_TYPE.ERROR);
             attrs.AddAttributeDword(SBC.ONDEMAND_REPORT_ERROR_CODE, (uint)error);
             if (errorObject != null)
             {
@@ -68,7 +68,7 @@ namespace SOLVEREN
         public static ONDEMAND_COMMAND_CODE ReportScanPaused()
         {
             var attrs = new RawPacket();
-            attrs.AddAttributeDword(SBC.ONDEMAND_REPORT_TYPE, (uint)ReportType.PAUSED);
+            attrs.AddAttributeDword(SBC.ONDEMAND_REPORT_TYPE, (uint)REPORT_TYPE.PAUSED);
             uint returned = 0;
             uint result = 1;
             var data = attrs.Serialize();
@@ -117,105 +117,6 @@ namespace SOLVEREN
                     default:
                         throw new CommException(string.Format("Kernel request failed ({0}).", callResult));
                 }
-            }
-        }
-    }
-
-    internal class ScanStopRequestedException : Exception
-    {
-        public ScanStopRequestedException()
-        { }
-    }
-
-    internal class CommException : Exception
-    {
-        public CommException(string message) : base(message) { }
-    }
-
-    internal class SHPAdminObjectsInaccessibleException : Exception
-    {
-        public SHPAdminObjectsInaccessibleException(String message) : base(message) { }
-    }
-
-    internal class InvalidTargetException : Exception
-    {
-        private string targetName;
-        /// <summary>
-        /// The target name is quoted into the message and kept for callers.
-        /// </summary>
-        public InvalidTargetException(string target) : base("Invalid target: \"" + target + "\"")
-        {
-            targetName = target;
-        }
-
-        public InvalidTargetException(string target, Exception innerException) : base("Invalid target: \"" + target + "\"", innerException)
-        {
-            targetName = target;
-        }
-
-        public string TargetName
-        {
-            get { return targetName; }
-        }
-    }
-
-    internal class FileScanException : Exception
-    {
-        private REPORT_ERROR_CODE errCode;
-        private string fileName;
-
-        public FileScanException(REPORT_ERROR_CODE errCode, string file, Exception innerException) : base("Error scanning file: \"" + file + "\"", innerException)
-        {
-            this.errCode = errCode;
-            this.fileName = file;
-        }
-
-        public REPORT_ERROR_CODE ReportErrorCode
-        {
-            get { return errCode; }
-        }
-
-        public string FileName
-        {
-            get { return fileName; }
-        }
-    }
-
-    internal class ConcurrentUpdateException : Exception
-    {
-        public ConcurrentUpdateException(string message) : base(message) { }
-        public ConcurrentUpdateException(string message, Exception innerException) : base(message, innerException) { }
-    }
-
-    internal class SPSiteLockedException : Exception
-    {
-        public string url;
-
-        public SPSiteLockedException(string url)
-        {
-            this.url = url;
-        }
-
-        /// <summary>
-        /// Only ReadLocked triggers the exception; WriteLocked is just printed.
-        /// </summary>
-        public static void CheckSiteLockedAndThrow(Microsoft.SharePoint.SPSite site, bool consoleOutput = false)
-        {
-            try
-            {
-                if (consoleOutput)
-                {
-                    Console.Out.WriteLine(string.Format("   ReadLocked: {0}", site.ReadLocked));
-                    Console.Out.WriteLine(string.Format("   WriteLocked: {0}", site.WriteLocked));
-                }
-                if (site.ReadLocked)
-                {
-                    throw new SPSiteLockedException(site.Url);
-                }
-            }
-            catch (Microsoft.SharePoint.SPException)
-            {
-                throw new SPSiteLockedException(site.Url);
             }
         }
     }

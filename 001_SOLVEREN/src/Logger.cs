@@ -88,7 +88,7 @@ namespace SOLVEREN
         }
 
         // log error to console (if it exists), Console.Error stream, log file with specific error code, and report to kernel
-        public static void LogError(REPORT_ERROR_CODE errorCode, string objectName, Exception exception, RawPacket rawAdditionalData = null)
+        public static void LogError(REPORT_ERROR_CODE errorCode, string objectName, Exception exception = null, RawPacket rawAdditionalData = null)
         {
             LogErrorLocally(errorCode, objectName, exception);
             

@@ -234,9 +234,9 @@ namespace SOLVEREN {
                     catch (SPSiteLockedException)
                     {
                         // A locked site gets an extra level-2 entry with an empty name and the
-                        // site url, carrying READONLY. All of its webs below then carry the same
+                        // site url, carrying LOCKED. All of its webs below then carry the same
                         // flag.
-                        flags = (uint)WEBAPP_FLAGS.READONLY;
+                        flags = (uint)SITE_FLAGS.LOCKED;
                         WriteStructureEntry(structureDataWriter, 2, site.ID, "", site.Url, flags);
                     }
 
@@ -424,7 +424,7 @@ namespace SOLVEREN {
                                 }
                                 catch (SPSiteLockedException)
                                 {
-                                    flags = (uint)WEBAPP_FLAGS.READONLY;
+                                    flags = (uint)SITE_FLAGS.LOCKED;
                                     if (!displayOnly)
                                     {
                                         WriteStructureEntry(forkedWriter, 2, site.ID, "", site.Url, flags);
@@ -1778,6 +1778,7 @@ namespace SOLVEREN {
         public static int Main(string[] args)
         {
             Logger.LogToFile(string.Format("**** SHPIO started. Args: '{0}'", String.Join(" ", args)), Logger.Verbosity.info);
+            DoDebugWait();
             EXIT_CODE ignore = _Main(args);
             Logger.LogToFile(string.Format("**** SHPIO finished. Exit code: {0} ({1})", ignore.ToString(), (int)ignore), Logger.Verbosity.info);
             return (int)ignore;

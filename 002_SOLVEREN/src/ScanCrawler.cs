@@ -315,7 +315,7 @@ namespace SOLVEREN
         /// </summary>
         /// <param name="targets">Array of user specified targets.</param>
         /// <param name="crawlOnly">true if only counting of files should be performed, no scan.</param>
-        public override void ScanTargetWebs(string[] targets, bool crawlOnly)
+        public override void ScanTargetWebs(string[] targets, bool crawlOnly = false)
         {
             List<string> validTargets = ScanTargetWebsCommon(targets, crawlOnly);
 
@@ -355,7 +355,7 @@ namespace SOLVEREN
             }
 
             Logger.SetIndentation(0);
-            LogDbg(string.Format("WEB:{0} -> {1}, size: {2}; ", web == null ? "<>" : web.MasterUrl, file?.Url, file?.Length));
+            LogDbg(string.Format("WEB:{0} -> {1}, size: {2}; ", web == null ? "<>" : web.Url, file?.Url, file?.Length));
             Logger.ShiftIndentation(1);
 
             // file versions handling

@@ -443,7 +443,7 @@ namespace SOLVEREN
 
             byte[] inBuffer = new byte[2048];
             CommUtil.HandleNODPROTResult(
-                Interop.Request((UInt32)COMMUTIL_TARGET.REALTIME_TARGET, (UInt32)IOCTL_CODE.CONTEXT_MENU_SCAN,
+                Interop.Request(PLUGIN_ID.ESHAREPOINT, CCI.SHAREPOINT_ONDEMAND_RULE_PRECHECK,
                                 outBuffer, (UInt32)outBuffer.Length, inBuffer, (UInt32)inBuffer.Length,
                                 out bytesWritten
                 ));

@@ -188,7 +188,7 @@ namespace SOLVEREN
             Logger.LogToFile("FilesQueue " + filesQueue.ToString(), Logger.Verbosity.info);
         }
 
-        public override void ScanTargetWebs(string[] targets, bool crawlOnly)
+        public override void ScanTargetWebs(string[] targets, bool crawlOnly = false)
         {
             // The shared setup resets the counters and fixes the scan or crawl mode before the
             // targets are counted.
@@ -727,7 +727,7 @@ namespace SOLVEREN
         /// Fills in the metadata the rules judge by: the path/name display name, the bare name,
         /// size, last-change time as a UTC FILETIME, flags, version label, and the editing user's
         /// login without its claims prefix. When a version is given, its own creation time, size,
-        /// label and author are used and IS_OLD_VERSION is set.
+        /// label and author are used and OLDVERSION is set.
         /// </summary>
         void AddFileMetadataToRawPacket(RawPacket inRawPacket, FileMetadataSql file, FileVersionMetadataSql version = null)
         {
@@ -743,7 +743,7 @@ namespace SOLVEREN
 
             if (version != null)
             {
-                fileFlags |= (UInt32)FILE_FLAGS.IS_OLD_VERSION;
+                fileFlags |= (UInt32)FILE_FLAG.OLDVERSION;
                 fileTime = version.timeCreated;
                 fileSize = version.size;
                 fileVersion = version.VersionLabel();
@@ -781,7 +781,7 @@ namespace SOLVEREN
 
                 byte[] inBuffer = new byte[2048];
                 CommUtil.HandleNODPROTResult(
-                    Interop.Request((UInt32)COMMUTIL_TARGET.REALTIME_TARGET, (UInt32)IOCTL_CODE.SHAREPOINT_SCAN_REQUEST,
+                    Interop.Request(PLUGIN_ID.ESHAREPOINT, CCI.SHAREPOINT_ONDEMAND_SCAN_FILE,
                                     outBuffer, (UInt32)outBuffer.Length, inBuffer, (UInt32)inBuffer.Length,
                                     out bytesWritten
                     ));
@@ -795,7 +795,7 @@ namespace SOLVEREN
                     inBuffer = new byte[retRawPacket.GetAttributeDword((int)SBC.RESULT_BUFFER_SIZE)];
                     bytesWritten = 0;
                     CommUtil.HandleNODPROTResult(
-                        Interop.Request((UInt32)COMMUTIL_TARGET.REALTIME_TARGET, (UInt32)IOCTL_CODE.NOT_READY,
+                        Interop.Request(PLUGIN_ID.ESHAREPOINT, CCI.SHAREPOINT_GET_SCAN_BUFFER,
                                         resultBufferId, (UInt32)resultBufferId.Length, inBuffer, (UInt32)inBuffer.Length,
                                         out bytesWritten
                         ));

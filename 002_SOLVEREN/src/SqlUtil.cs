@@ -533,7 +533,7 @@ namespace SOLVEREN
 		/// </summary>
 		private static SqlDataReader ExecuteCommand(SqlCommand contentDBCommand, CommandBehavior commandBehavior = CommandBehavior.Default)
 		{
-			if (Logger.maxVerbosity == VerbosityLevel.VERY_DETAILED)
+			if (Logger.maxVerbosity == Logger.Verbosity.debug)
 			{
 				string text = "";
 				foreach (SqlParameter parameter in contentDBCommand.Parameters)
