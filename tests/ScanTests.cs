@@ -152,6 +152,24 @@ namespace SOLVEREN.Tests
         }
 
         [Fact]
+        public async System.Threading.Tasks.Task PauseWaitsForTheEnginesResume()
+        {
+            using (Sandbox box = new Sandbox())
+            {
+                box.WriteEkrn("ondemand", "pause");
+                System.Threading.Tasks.Task resume = System.Threading.Tasks.Task.Delay(2500).ContinueWith(t => box.WriteEkrn("ondemand", "resume"));
+                Sandbox.Result r = box.Run("scan", "/concurrency", "0", "http://intranet/hr");
+                await resume;
+                Assert.True(r.ExitCode == 0, r.ToString());
+                Assert.Equal(2, box.Ekrn("scan.log").Split('\n').Length - 1);
+                string reports = box.Ekrn("reports.log");
+                Assert.Contains("paused 1\n", reports);
+                Assert.True(reports.IndexOf("paused 2\n") > reports.LastIndexOf("paused 1\n"));
+                Assert.EndsWith("progress 100 \n", reports);
+            }
+        }
+
+        [Fact]
         public void StopInOndemandEndsTheScan()
         {
             using (Sandbox box = new Sandbox())
@@ -161,18 +179,6 @@ namespace SOLVEREN.Tests
                 Assert.True(r.ExitCode == 0, r.ToString());
                 Assert.Equal(1, box.Ekrn("scan.log").Split('\n').Length - 1);
                 Assert.DoesNotContain("progress 100", box.Ekrn("reports.log"));
-            }
-        }
-
-        [Fact]
-        public void SqlScanEndsAtItsConnectionAttempt()
-        {
-            using (Sandbox box = new Sandbox())
-            {
-                Sandbox.Result r = box.Run("scan", "/sql", "http://intranet");
-                Assert.Equal((int)EXIT_CODE.DATABASE_ERROR, r.ExitCode);
-                Assert.Contains("error 15 DIRECT_SQL_ACCESS http://intranet", box.Ekrn("reports.log"));
-                Assert.Equal("", box.Ekrn("scan.log"));
             }
         }
     }

@@ -23,5 +23,17 @@ namespace SOLVEREN
 
 		[DllImport("ekrnInterop.dll")]
 		public static extern void Shutdown();
+
+		/// <summary>
+		/// The marshalled bytes of a sequential struct, as it is sent in a request.
+		/// </summary>
+		public static byte[] StructToBytes(object structure)
+		{
+			byte[] bytes = new byte[Marshal.SizeOf(structure)];
+			GCHandle handle = GCHandle.Alloc(bytes, GCHandleType.Pinned);
+			Marshal.StructureToPtr(structure, handle.AddrOfPinnedObject(), false);
+			handle.Free();
+			return bytes;
+		}
 	}
 }

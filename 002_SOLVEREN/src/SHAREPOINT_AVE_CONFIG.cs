@@ -19,11 +19,7 @@ namespace SOLVEREN
 
         public byte[] ToBytes()
         {
-            byte[] bytes = new byte[Marshal.SizeOf(this)];
-            GCHandle handle = GCHandle.Alloc(bytes, GCHandleType.Pinned);
-            Marshal.StructureToPtr(this, handle.AddrOfPinnedObject(), false);
-            handle.Free();
-            return bytes;
+            return Interop.StructToBytes(this);
         }
     }
 }
