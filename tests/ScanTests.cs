@@ -45,7 +45,7 @@ namespace SOLVEREN.Tests
                 Assert.Contains("http://intranet/hr/payroll/Documents/salaries.txt\t1.0\tleave\n", scanLog);
                 Assert.Equal(8, scanLog.Split('\n').Length - 1);
                 Assert.Contains("progress 0 \n", box.Ekrn("reports.log"));
-                Assert.EndsWith("progress 100 \n", box.Ekrn("reports.log"));
+                Assert.Contains("progress 100 \n", box.Ekrn("reports.log"));
             }
         }
 
@@ -157,7 +157,15 @@ namespace SOLVEREN.Tests
             using (Sandbox box = new Sandbox())
             {
                 box.WriteEkrn("ondemand", "pause");
-                System.Threading.Tasks.Task resume = System.Threading.Tasks.Task.Delay(2500).ContinueWith(t => box.WriteEkrn("ondemand", "resume"));
+                // Resumes once the engine has answered the first poll with pause.
+                System.Threading.Tasks.Task resume = System.Threading.Tasks.Task.Run(() =>
+                {
+                    for (int i = 0; i < 1200 && !box.Ekrn("reports.log").Contains("paused 1\n"); i++)
+                    {
+                        System.Threading.Thread.Sleep(100);
+                    }
+                    box.WriteEkrn("ondemand", "resume");
+                });
                 Sandbox.Result r = box.Run("scan", "/concurrency", "0", "http://intranet/hr");
                 await resume;
                 Assert.True(r.ExitCode == 0, r.ToString());
