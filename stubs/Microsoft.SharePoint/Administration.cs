@@ -301,28 +301,10 @@ namespace Microsoft.SharePoint.Administration
         }
     }
 
-    public class SPWebApplicationCollection : IEnumerable<SPWebApplication>
+    public class SPWebApplicationCollection : SPBaseCollection<SPWebApplication>
     {
-        private readonly List<SPWebApplication> webApplications;
-
-        internal SPWebApplicationCollection(List<SPWebApplication> webApplications)
+        internal SPWebApplicationCollection(List<SPWebApplication> webApplications) : base(webApplications)
         {
-            this.webApplications = webApplications;
-        }
-
-        public int Count
-        {
-            get { return webApplications.Count; }
-        }
-
-        public IEnumerator<SPWebApplication> GetEnumerator()
-        {
-            return webApplications.GetEnumerator();
-        }
-
-        IEnumerator IEnumerable.GetEnumerator()
-        {
-            return GetEnumerator();
         }
     }
 
@@ -417,23 +399,10 @@ namespace Microsoft.SharePoint.Administration
         }
     }
 
-    public class SPContentDatabaseCollection : IEnumerable<SPContentDatabase>
+    public class SPContentDatabaseCollection : SPBaseCollection<SPContentDatabase>
     {
-        private readonly List<SPContentDatabase> databases;
-
-        internal SPContentDatabaseCollection(List<SPContentDatabase> databases)
+        internal SPContentDatabaseCollection(List<SPContentDatabase> databases) : base(databases)
         {
-            this.databases = databases;
-        }
-
-        public IEnumerator<SPContentDatabase> GetEnumerator()
-        {
-            return databases.GetEnumerator();
-        }
-
-        IEnumerator IEnumerable.GetEnumerator()
-        {
-            return GetEnumerator();
         }
     }
 

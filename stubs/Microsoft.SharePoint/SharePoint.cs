@@ -317,33 +317,43 @@ namespace Microsoft.SharePoint
         }
     }
 
-    public class SPWebCollection : IEnumerable<SPWeb>
+    /// <summary>
+    /// A list of objects read from the farm, the shape that the collections below share.
+    /// </summary>
+    public class SPBaseCollection<T> : IEnumerable<T>
     {
-        private readonly List<SPWeb> webs;
+        private readonly List<T> items;
 
-        internal SPWebCollection(List<SPWeb> webs)
+        internal SPBaseCollection(List<T> items)
         {
-            this.webs = webs;
+            this.items = items;
         }
 
         public int Count
         {
-            get { return webs.Count; }
+            get { return items.Count; }
         }
 
-        public SPWeb this[int index]
+        public T this[int index]
         {
-            get { return webs[index]; }
+            get { return items[index]; }
         }
 
-        public IEnumerator<SPWeb> GetEnumerator()
+        public IEnumerator<T> GetEnumerator()
         {
-            return webs.GetEnumerator();
+            return items.GetEnumerator();
         }
 
         IEnumerator IEnumerable.GetEnumerator()
         {
             return GetEnumerator();
+        }
+    }
+
+    public class SPWebCollection : SPBaseCollection<SPWeb>
+    {
+        internal SPWebCollection(List<SPWeb> webs) : base(webs)
+        {
         }
     }
 
@@ -392,58 +402,17 @@ namespace Microsoft.SharePoint
         }
     }
 
-    public class SPFolderCollection : IEnumerable<SPFolder>
+    public class SPFolderCollection : SPBaseCollection<SPFolder>
     {
-        private readonly List<SPFolder> folders;
-
-        internal SPFolderCollection(List<SPFolder> folders)
+        internal SPFolderCollection(List<SPFolder> folders) : base(folders)
         {
-            this.folders = folders;
-        }
-
-        public int Count
-        {
-            get { return folders.Count; }
-        }
-
-        public SPFolder this[int index]
-        {
-            get { return folders[index]; }
-        }
-
-        public IEnumerator<SPFolder> GetEnumerator()
-        {
-            return folders.GetEnumerator();
-        }
-
-        IEnumerator IEnumerable.GetEnumerator()
-        {
-            return GetEnumerator();
         }
     }
 
-    public class SPFileCollection : IEnumerable<SPFile>
+    public class SPFileCollection : SPBaseCollection<SPFile>
     {
-        private readonly List<SPFile> files;
-
-        internal SPFileCollection(List<SPFile> files)
+        internal SPFileCollection(List<SPFile> files) : base(files)
         {
-            this.files = files;
-        }
-
-        public int Count
-        {
-            get { return files.Count; }
-        }
-
-        public IEnumerator<SPFile> GetEnumerator()
-        {
-            return files.GetEnumerator();
-        }
-
-        IEnumerator IEnumerable.GetEnumerator()
-        {
-            return GetEnumerator();
         }
     }
 
@@ -923,23 +892,10 @@ namespace Microsoft.SharePoint
         }
     }
 
-    public class SPUserCollection : IEnumerable<SPUser>
+    public class SPUserCollection : SPBaseCollection<SPUser>
     {
-        private readonly List<SPUser> users;
-
-        internal SPUserCollection(List<SPUser> users)
+        internal SPUserCollection(List<SPUser> users) : base(users)
         {
-            this.users = users;
-        }
-
-        public IEnumerator<SPUser> GetEnumerator()
-        {
-            return users.GetEnumerator();
-        }
-
-        IEnumerator IEnumerable.GetEnumerator()
-        {
-            return GetEnumerator();
         }
     }
 }
