@@ -191,8 +191,9 @@ namespace SOLVEREN {
                     // nothing to print/add to memstream, wait a little to see if there's something to add, otherwise exit
                     WriteDiag("dataConsumer WaitOne ahead");
                     // An empty queue alone does not end the loop. Producers may still be working,
-                    // so it exits only once the owner signals that no more items will come.
-                    if (doneEvent.WaitOne(waitTimeout))
+                    // so it exits only once the owner signals that no more items will come and
+                    // what came before the signal has been taken.
+                    if (doneEvent.WaitOne(waitTimeout) && queue.Count == 0)
                     {
                         break;
                     }
