@@ -85,14 +85,14 @@ namespace SOLVEREN.Tests
             }
             using (Process p = Process.Start(psi))
             {
+                var stdout = p.StandardOutput.ReadToEndAsync();
                 var stderr = p.StandardError.ReadToEndAsync();
-                string stdout = p.StandardOutput.ReadToEnd();
                 if (!p.WaitForExit(120000))
                 {
                     p.Kill();
                     throw new TimeoutException("SHPIO did not finish: " + string.Join(" ", args));
                 }
-                return new Result(p.ExitCode, stdout, stderr.Result);
+                return new Result(p.ExitCode, stdout.Result, stderr.Result);
             }
         }
 

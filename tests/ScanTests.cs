@@ -50,6 +50,24 @@ namespace SOLVEREN.Tests
         }
 
         [Fact]
+        public void AVerdictTooLargeForTheFirstReplyIsFetchedByItsBufferId()
+        {
+            using (Sandbox box = new Sandbox())
+            {
+                // The engine's virus log names the file, so a long name outgrows the 2048 bytes.
+                string name = new string('n', 1100) + ".txt";
+                XDocument farm = box.FarmXml;
+                File(farm, "eicar.txt").SetAttributeValue("Name", name);
+                farm.Save(box.Farm);
+
+                Sandbox.Result r = box.Run("scan", "http://intranet");
+                Assert.True(r.ExitCode == 0, r.ToString());
+                Assert.Null(File(box.FarmXml, name));
+                Assert.Contains("http://intranet/Shared Documents/" + name + "\t1.1\tdelete\n", box.Ekrn("scan.log"));
+            }
+        }
+
+        [Fact]
         public void ReplaceOnDeleteRestoresTheCleanOldVersion()
         {
             using (Sandbox box = new Sandbox())

@@ -33,7 +33,16 @@ namespace SOLVEREN
         /// </summary>
         public ScanData(Stream content) : this(content.Length)
         {
-            content.CopyTo(sharedMemStream);
+            try
+            {
+                content.CopyTo(sharedMemStream);
+            }
+            catch (Exception)
+            {
+                // The caller gets no object to dispose, and the section would outlive the process.
+                Dispose();
+                throw;
+            }
             sharedMemStream.CloseFile();
             ReloadInfo();
         }

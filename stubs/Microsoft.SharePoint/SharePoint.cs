@@ -61,7 +61,7 @@ namespace Microsoft.SharePoint
             {
                 throw new FileNotFoundException("The Web application at " + requestUrl + " could not be found. Verify that you have typed the URL correctly.");
             }
-            site = FarmElement.ById(found);
+            site = FarmStore.Read(() => FarmElement.ById(found));
             openedUrl = requestUrl;
         }
 
@@ -208,11 +208,6 @@ namespace Microsoft.SharePoint
         public string Url
         {
             get { return FarmStore.Read(() => FarmXml.UrlOf(web.Element)); }
-        }
-
-        public string MasterUrl
-        {
-            get { return new Uri(Url).AbsolutePath.TrimEnd('/') + "/_catalogs/masterpage/seattle.master"; }
         }
 
         public DateTime LastItemModifiedDate
@@ -531,8 +526,8 @@ namespace Microsoft.SharePoint
         }
 
         /// <summary>
-        /// Content saved since CheckOut becomes the new minor version; the comment is recorded
-        /// either way.
+        /// Content saved since CheckOut that differs from the current content becomes the new minor
+        /// version; the comment is recorded either way.
         /// </summary>
         public void CheckIn(string comment)
         {
@@ -543,9 +538,12 @@ namespace Microsoft.SharePoint
                 {
                     throw new SPException("The file \"" + url + "\" is not checked out. You must first check out this document before making changes.");
                 }
-                if (element.Element("Draft") != null)
+                if (element.Element("Draft") != null && !FarmXml.ReadContent(element, "Draft").SequenceEqual(FarmXml.ReadContent(element, "Content")))
                 {
                     Commit(element, FarmXml.ReadContent(element, "Draft"));
+                }
+                if (element.Element("Draft") != null)
+                {
                     element.Element("Draft").Remove();
                 }
                 element.SetAttributeValue("CheckedOut", null);
