@@ -138,7 +138,37 @@ namespace SOLVEREN.Tests
         }
 
         [Fact]
-        public void LastModifiedLeavesOutWhatIsOlder()
+        public void VersionsScansTheOldVersionsOfAnEmptyFile()
+        {
+            using (Sandbox box = new Sandbox())
+            {
+                XDocument farm = box.FarmXml;
+                File(farm, "notes.txt").Element("Content").Value = "";
+                farm.Save(box.Farm);
+
+                Sandbox.Result r = box.Run("scan", "/versions", "http://intranet");
+                Assert.True(r.ExitCode == 0, r.ToString());
+                Assert.Empty(VersionLabels(File(box.FarmXml, "notes.txt")));
+                Assert.Contains("http://intranet/Shared Documents/Archive/notes.txt\t1.0\tdelete\n", box.Ekrn("scan.log"));
+            }
+        }
+
+        [Fact]
+        public void AFailedScanRequestEndsTheScan()
+        {
+            using (Sandbox box = new Sandbox())
+            {
+                box.Env["EKRN_ACTION"] = "fail";
+                Sandbox.Result r = box.Run("scan", "/concurrency", "0", "http://intranet");
+                Assert.True(r.ExitCode != 0, r.ToString());
+                Assert.DoesNotContain("progress 100", box.Ekrn("reports.log"));
+            }
+        }
+
+        [Theory]
+        [InlineData("5")]
+        [InlineData("0")]
+        public void LastModifiedLeavesOutWhatIsOlder(string concurrency)
         {
             using (Sandbox box = new Sandbox())
             {
@@ -148,7 +178,7 @@ namespace SOLVEREN.Tests
                 farm.Descendants("Web").First(w => (string)w.Attribute("Url") == "http://intranet").SetAttributeValue("LastItemModifiedDate", now);
                 farm.Save(box.Farm);
 
-                Sandbox.Result r = box.Run("scan", "/lastmodified", "day", "http://intranet");
+                Sandbox.Result r = box.Run("scan", "/concurrency", concurrency, "/lastmodified", "day", "http://intranet");
                 Assert.True(r.ExitCode == 0, r.ToString());
                 Assert.Equal("http://intranet/Shared Documents/welcome.txt\t1.0\tleave\n", box.Ekrn("scan.log"));
                 Assert.NotNull(File(box.FarmXml, "eicar.txt"));

@@ -5,7 +5,7 @@ using Microsoft.SharePoint;
 
 namespace SOLVEREN
 {
-    class FileMetadataSql
+    class FileMetadataSql : IDisposable
     {
         /// <summary>
         /// The stored UI version holds major times 512 plus minor. Example: 1026 gives label "2.2".
@@ -16,6 +16,8 @@ namespace SOLVEREN
         /// Cached after the first GetSPFile call, so later calls return the same object.
         /// </summary>
         SPFile spFile = null;
+        SPSite spSite = null;
+        SPWeb spWeb = null;
 
         public Guid Id;
         public Guid dbId;
@@ -93,19 +95,20 @@ namespace SOLVEREN
 
         public Microsoft.SharePoint.SPFile GetSPFile()
         {
-            // The site and web are disposed when this block ends, while the cached SPFile outlives
-            // them.
+            // The site and web stay open as long as the cached SPFile, until Dispose.
             if (spFile == null)
             {
-                using (SPSite site = new SPSite(path))
-                {
-                    using (SPWeb web = site.OpenWeb())
-                    {
-                        spFile = web.GetFile(Id);
-                    }
-                }
+                spSite = spSite ?? new SPSite(path);
+                spWeb = spWeb ?? spSite.OpenWeb();
+                spFile = spWeb.GetFile(Id);
             }
             return spFile;
+        }
+
+        public void Dispose()
+        {
+            spWeb?.Dispose();
+            spSite?.Dispose();
         }
     }
 }

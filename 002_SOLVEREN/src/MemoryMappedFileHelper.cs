@@ -124,7 +124,7 @@ namespace SOLVEREN
 		#region FormatMessage
 		/// <summary>
 		/// Declared without a CharSet, so the ANSI entry point is bound and the StringBuilder
-		/// buffer is marshaled as ANSI text; it returns the number of characters written, or zero
+		/// buffer is marshaled as ANSI text; it returns the number of ANSI bytes written, or zero
 		/// on failure.
 		/// </summary>
 		[DllImport("kernel32", EntryPoint = "FormatMessage")]
@@ -161,9 +161,9 @@ namespace SOLVEREN
 				case MemoryProtection.PageReadOnly:
 					tmp = Win32FileMapAccess.FILE_MAP_READ;
 					break;
-				// Copy-on-write protection is given plain write access to the view.
+				// A copy-on-write mapping takes only a copy-on-write view.
 				case MemoryProtection.PageWriteCopy:
-					tmp = Win32FileMapAccess.FILE_MAP_WRITE;
+					tmp = Win32FileMapAccess.FILE_MAP_COPY;
 					break;
 			}
 
@@ -181,11 +181,12 @@ namespace SOLVEREN
 			StringBuilder nm = new StringBuilder(1024);
 			// Language ID 0 lets the system choose the message language, and no insert arguments
 			// are passed.
-			uint result = FormatMessage(FORMAT_MESSAGE_FROM_SYSTEM, IntPtr.Zero, error, 0, nm, 1024, IntPtr.Zero);
+			FormatMessage(FORMAT_MESSAGE_FROM_SYSTEM, IntPtr.Zero, error, 0, nm, 1024, IntPtr.Zero);
 
-			// Uses FormatMessage's count as the length: an unknown code gives 0 and so an empty
-			// string, and a found message keeps any trailing line break from the system text.
-			return nm.ToString(0, (int)result);
+			// FormatMessage's count is in ANSI bytes, which can outnumber the decoded characters,
+			// so the text is taken up to its terminator: an unknown code gives an empty string,
+			// and a found message keeps any trailing line break from the system text.
+			return nm.ToString();
 		}
 		#endregion
 	}

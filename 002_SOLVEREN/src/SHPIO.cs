@@ -388,9 +388,8 @@ namespace SOLVEREN {
                     {
                         // Each loop iteration captures its own site variable, so every work item
                         // disposes only its own SPSite.
-                        WriteDiag("ThreadPool.QueueUserWorkItem for " + site.Url + " starting");
                         string logStringOutput = String.Empty;
-                        string thisUrl = site.Url;
+                        string thisUrl = String.Empty;
 
                         try
                         {
@@ -409,6 +408,10 @@ namespace SOLVEREN {
 
                             try
                             {
+                                // The url is read here, so that a site whose url throws is counted
+                                // as unauthorized and disposed like any other failing site.
+                                WriteDiag("ThreadPool.QueueUserWorkItem for " + site.Url + " starting");
+                                thisUrl = site.Url;
                                 if (displayOnly)
                                 {
                                     logStringOutput += String.Format("  Site: [{0}]", site.Url) + Environment.NewLine;
@@ -1172,7 +1175,7 @@ namespace SOLVEREN {
             for (int i = 0; i < t.Length; ++i)
             {
                 string tmp = t[i];
-                if ('~' == tmp[0])
+                if (tmp.Length > 0 && '~' == tmp[0])
                 {
                     if (null == lastFullPathBase)
                     {

@@ -23,7 +23,16 @@ namespace SOLVEREN
             while (targetURL.EndsWith("/"))
                 targetURL = targetURL.Remove(targetURL.Length - 1);
 
-            rootWeb = GetWeb(targetURL);
+            try
+            {
+                rootWeb = GetWeb(targetURL);
+            }
+            catch
+            {
+                // The caller gets no object to dispose, so the site opened so far is released here.
+                Dispose();
+                throw;
+            }
             targetWebURL = targetURL;
         }
 
@@ -116,6 +125,8 @@ namespace SOLVEREN
 
             if (null != rootWeb)
                 rootWeb.Dispose();
+            // Cleared so that a later enumeration reopens the root instead of walking a disposed web.
+            rootWeb = null;
         }
 
         class WebInfo

@@ -170,6 +170,12 @@ namespace SOLVEREN
                     {
                         foreach (SPWeb web in webEnumerator)
                         {
+                            // Webs and files older than the cutoff are left out, as in pruning
+                            // and in the parallel pipeline.
+                            if (ScanModifiedSince != null && web.LastItemModifiedDate < ScanModifiedSince)
+                            {
+                                continue;
+                            }
                             try
                             {
                                 LogDbg("Web: " + web.Url);
@@ -177,6 +183,10 @@ namespace SOLVEREN
                                 FilesEnumerator fileEnum = new FilesEnumerator(web);
                                 foreach (SPFile file in fileEnum)
                                 {
+                                    if (ScanModifiedSince != null && file.TimeLastModified < ScanModifiedSince)
+                                    {
+                                        continue;
+                                    }
                                     LogDbg(" " + file.Url + " - size: " + file.Length);
 
                                     try
@@ -503,9 +513,8 @@ namespace SOLVEREN
 
         private ResultAction ScanFileVersion(SPFile file, SPFileVersion version, int latestCleanVersion, SPWeb web)
         {
-            // Empty files are never sent to the engine and are always reported clean. Note that
-            // file.Length is checked even when a version is being scanned.
-            if (file.Length == 0L)
+            // Empty files and versions are never sent to the engine and are always reported clean.
+            if ((version == null ? file.Length : version.Size) == 0L)
             {
                 return ResultAction.NONE;
             }
@@ -595,12 +604,17 @@ namespace SOLVEREN
             {
                 throw;
             }
+            catch (CommException)
+            {
+                // A failed engine request ends the scan, so it reaches ScanFileAndVersions.
+                throw;
+            }
             catch (Exception ex)
             {
                 Logger.LogError(REPORT_ERROR_CODE.OBJECT_SCAN_FAILED,
                     GetFileDetails(file, version, web), ex);
-                // Per-version failures become ERROR results instead of exceptions. The caller
-                // treats ERROR as not clean.
+                // Other per-version failures become ERROR results instead of exceptions. The
+                // caller treats ERROR as not clean.
                 return ResultAction.ERROR;
             }
             finally

@@ -289,6 +289,8 @@ namespace SOLVEREN
             finally
             {
                 Logger.ShiftIndentation(-1);
+                // Releases the site and web that the file's SPFile was opened with.
+                file.Dispose();
 
                 // Counted even when the scan failed or was skipped, so progress can reach its end;
                 // the size added comes from the record, not from bytes actually read.
@@ -346,17 +348,16 @@ namespace SOLVEREN
         /// Returns how the file or version was handled. A metadata-only rules precheck comes first,
         /// and if it skips or deletes, the content is never read. Otherwise the same packet, now
         /// marked PRECHECK_DONE and carrying the rule state, is sent with the content in shared
-        /// memory for the full scan. Errors other than a stop request are logged and returned as
-        /// ERROR.
+        /// memory for the full scan. Errors other than a stop request or a failed service request
+        /// are logged and returned as ERROR.
         /// </summary>
         ResultAction ScanFileVersion(FileMetadataSql file, FileVersionMetadataSql version, FileVersionMetadataSql latestCleanVersion)
         {
             // file before throwing exception should be treated with _processedFileCount variable
             // version one should be incremented accordingly
-            if (file.size == 0)
+            if ((version == null ? file.size : version.size) == 0)
             {
-                // This tests the current file's size, so when that file is empty its versions also
-                // come back NONE without any request.
+                // An empty file or version comes back NONE without any request.
                 return ResultAction.NONE;
             }
 
@@ -367,7 +368,7 @@ namespace SOLVEREN
 
                 ResultAction result;
                 RawPacket precheckInRawPacket = new RawPacket();
-                AddFileMetadataToRawPacket(precheckInRawPacket, file);
+                AddFileMetadataToRawPacket(precheckInRawPacket, file, version);
                 precheckInRawPacket.AddAttributeDword((int)SBC.IS_RULE_PRECHECK, 1);
                 RawPacket precheckOutRawPacket = SendForRulesPrecheck(precheckInRawPacket);
 
@@ -448,6 +449,11 @@ namespace SOLVEREN
             catch (ScanStopRequestedException)
             {
                 // A stop request must reach ProcessFile, which sets terminateScan.
+                throw;
+            }
+            catch (CommException)
+            {
+                // So must a failed service request, which ScanFileAndVersions wraps as fatal.
                 throw;
             }
             catch (SPException e)

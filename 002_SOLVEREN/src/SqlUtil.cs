@@ -170,7 +170,9 @@ namespace SOLVEREN
 			ParseURL(rootUrl, out var dirName, out var leafName);
 			using (SPSite sPSite = new SPSite(rootUrl))
 			{
-				string responseUri = sPSite.WebApplication.GetResponseUri((SPUrlZone)0).ToString();
+				// The URL prefix is taken as in GetWebFilesAndVersionsList, so a host-named site
+				// collection keeps its own host.
+				string responseUri = (sPSite.HostHeaderIsSiteName ? (sPSite.PrimaryUri.Scheme + "://" + sPSite.PrimaryUri.Authority + "/") : sPSite.WebApplication.GetResponseUri((SPUrlZone)0).ToString());
 				Guid id = sPSite.ContentDatabase.Id;
 				Guid b = Guid.Empty;
 				bool flag = false;

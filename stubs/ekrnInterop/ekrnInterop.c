@@ -8,7 +8,8 @@
  *   ondemand       read: first word pause, stop or resume (resume when absent)
  *   commands       read: the SHPIO command queue, one command a line, consumed line by line
  * It finds the EICAR test string in scanned content; $EKRN_ACTION (clean or delete) chooses the
- * verdict, and $EKRN_SKIP (comma-separated file name suffixes) makes the rule precheck skip files.
+ * verdict, or with fail makes every scan request fail as a broken engine does, and $EKRN_SKIP
+ * (comma-separated file name suffixes) makes the rule precheck skip files.
  *
  * Build: gcc -shared -fPIC -O2 -o OUT/libekrnInterop.so stubs/ekrnInterop/ekrnInterop.c
  *            -LOUT -lkernel32 -Wl,-rpath,'$ORIGIN'
@@ -646,7 +647,8 @@ static uint32_t remove_eicar(uint8_t *content, uint32_t length)
 /* Scans the content of the shared memory (and stream file) named in the packet. */
 static uint32_t scan_file(const struct packet *in, struct writer *reply)
 {
-    if (!packet_ok(in))
+    const char *configured = getenv("EKRN_ACTION");
+    if (!packet_ok(in) || (configured && strcasecmp(configured, "fail") == 0))
         return RESULT_FAILED;
     char *display_name = get_string(in, FILE_DISPLAYNAME);
     char *version = get_string(in, FILE_VERSION);
@@ -662,7 +664,6 @@ static uint32_t scan_file(const struct packet *in, struct writer *reply)
 
     if (content != NULL && memmem(content, length, EICAR, EICAR_LENGTH) != NULL)
     {
-        const char *configured = getenv("EKRN_ACTION");
         char *log;
         action = configured && strcasecmp(configured, "clean") == 0 ? ACTION_CLEAN : ACTION_DELETE;
         put_dword(reply, RESULT_ACTION, action);
