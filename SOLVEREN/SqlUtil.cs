@@ -98,10 +98,10 @@ namespace SOLVEREN
 		{
 			ParseURL(rootUrl, out var dirName, out var leafName);
 			int result = 0;
-			Guid empty = Guid.Empty;
-			using (SPSite sPSite = new SPSite(rootUrl))
+			Guid webId = Guid.Empty;
+			using (SPSite site = new SPSite(rootUrl))
 			{
-				using SqlConnection sqlConnection = new SqlConnection(ShpDBStringManager.GetDBConnectionString(sPSite));
+				using SqlConnection sqlConnection = new SqlConnection(ShpDBStringManager.GetDBConnectionString(site));
 				try
 				{
 					sqlConnection.Open();
@@ -111,43 +111,43 @@ namespace SOLVEREN
 					using (SqlCommand sqlCommand = new SqlCommand("SELECT Id\r\n                                        FROM AllWebs\r\n                                        WHERE Id = (SELECT TOP 1 WebId FROM AllDocs WHERE SiteId = @SiteId AND DeleteTransactionId = 0x AND DirName = @DirName AND LeafName = @LeafName AND Type = 2)\r\n                                          AND DeleteTransactionId = 0x", sqlConnection, transaction))
 					{
 						sqlCommand.CommandTimeout = SqlCommandTimeout;
-						sqlCommand.Parameters.Add("@SiteId", SqlDbType.UniqueIdentifier).Value = sPSite.ID;
+						sqlCommand.Parameters.Add("@SiteId", SqlDbType.UniqueIdentifier).Value = site.ID;
 						sqlCommand.Parameters.Add("@DirName", SqlDbType.NVarChar).Value = dirName;
 						sqlCommand.Parameters.Add("@LeafName", SqlDbType.NVarChar).Value = leafName;
 						using SqlDataReader sqlDataReader = ExecuteCommand(sqlCommand);
-						int ordinal = sqlDataReader.GetOrdinal("Id");
+						int idOrdinal = sqlDataReader.GetOrdinal("Id");
 						while (sqlDataReader.Read())
 						{
-							if (!sqlDataReader.IsDBNull(ordinal))
+							if (!sqlDataReader.IsDBNull(idOrdinal))
 							{
-								empty = sqlDataReader.GetGuid(ordinal);
+								webId = sqlDataReader.GetGuid(idOrdinal);
 								break;
 							}
 						}
 						// No matching live folder or web was found, so the target is rejected
 						// rather than counted as 0.
-						if (empty == Guid.Empty)
+						if (webId == Guid.Empty)
 						{
 							throw new InvalidTargetException(rootUrl);
 						}
 					}
 					// The recursive CTE starts at the found web and walks down through ParentWebId
 					// to every non-deleted child web.
-					using (SqlCommand sqlCommand2 = new SqlCommand(modifiedSince.HasValue ? "WITH wbs(Id) AS\r\n                                         (SELECT @WebId AS Id\r\n                                         UNION ALL\r\n                                         SELECT w.Id\r\n                                         FROM AllWebs AS w, wbs\r\n                                         WHERE w.SiteId = @SiteId\r\n                                           AND wbs.Id = w.ParentWebId\r\n                                       AND w.DeleteTransactionId = 0x)\r\n                                       SELECT COUNT(*) cnt\r\n                                       FROM wbs\r\n                                       INNER JOIN AllDocs ad on ad.SiteId = @SiteId AND wbs.Id = ad.WebId AND ad.IsCurrentVersion = 1 AND ad.DeleteTransactionId = 0x AND ad.Type = 0 AND (ad.DocFlags & 0x800) = 0 AND ad.TimeLastModified >= @ModifiedSince" : "WITH wbs(Id) AS\r\n                                         (SELECT @WebId AS Id\r\n                                         UNION ALL\r\n                                         SELECT w.Id\r\n                                         FROM AllWebs AS w, wbs\r\n                                         WHERE w.SiteId = @SiteId\r\n                                           AND wbs.Id = w.ParentWebId\r\n                                       AND w.DeleteTransactionId = 0x)\r\n                                       SELECT COUNT(*) cnt\r\n                                       FROM wbs\r\n                                       INNER JOIN AllDocs ad on ad.SiteId = @SiteId AND wbs.Id = ad.WebId AND ad.IsCurrentVersion = 1 AND ad.DeleteTransactionId = 0x AND ad.Type = 0 AND (ad.DocFlags & 0x800) = 0", sqlConnection, transaction))
+					using (SqlCommand countCommand = new SqlCommand(modifiedSince.HasValue ? "WITH wbs(Id) AS\r\n                                         (SELECT @WebId AS Id\r\n                                         UNION ALL\r\n                                         SELECT w.Id\r\n                                         FROM AllWebs AS w, wbs\r\n                                         WHERE w.SiteId = @SiteId\r\n                                           AND wbs.Id = w.ParentWebId\r\n                                       AND w.DeleteTransactionId = 0x)\r\n                                       SELECT COUNT(*) cnt\r\n                                       FROM wbs\r\n                                       INNER JOIN AllDocs ad on ad.SiteId = @SiteId AND wbs.Id = ad.WebId AND ad.IsCurrentVersion = 1 AND ad.DeleteTransactionId = 0x AND ad.Type = 0 AND (ad.DocFlags & 0x800) = 0 AND ad.TimeLastModified >= @ModifiedSince" : "WITH wbs(Id) AS\r\n                                         (SELECT @WebId AS Id\r\n                                         UNION ALL\r\n                                         SELECT w.Id\r\n                                         FROM AllWebs AS w, wbs\r\n                                         WHERE w.SiteId = @SiteId\r\n                                           AND wbs.Id = w.ParentWebId\r\n                                       AND w.DeleteTransactionId = 0x)\r\n                                       SELECT COUNT(*) cnt\r\n                                       FROM wbs\r\n                                       INNER JOIN AllDocs ad on ad.SiteId = @SiteId AND wbs.Id = ad.WebId AND ad.IsCurrentVersion = 1 AND ad.DeleteTransactionId = 0x AND ad.Type = 0 AND (ad.DocFlags & 0x800) = 0", sqlConnection, transaction))
 					{
-						sqlCommand2.CommandTimeout = SqlCommandTimeout;
-						sqlCommand2.Parameters.Add("@SiteId", SqlDbType.UniqueIdentifier).Value = sPSite.ID;
-						sqlCommand2.Parameters.Add("@WebId", SqlDbType.UniqueIdentifier).Value = empty;
+						countCommand.CommandTimeout = SqlCommandTimeout;
+						countCommand.Parameters.Add("@SiteId", SqlDbType.UniqueIdentifier).Value = site.ID;
+						countCommand.Parameters.Add("@WebId", SqlDbType.UniqueIdentifier).Value = webId;
 						if (modifiedSince.HasValue)
 						{
-							sqlCommand2.Parameters.Add("@ModifiedSince", SqlDbType.DateTime).Value = modifiedSince;
+							countCommand.Parameters.Add("@ModifiedSince", SqlDbType.DateTime).Value = modifiedSince;
 						}
-						using SqlDataReader sqlDataReader2 = ExecuteCommand(sqlCommand2);
-						int ordinal2 = sqlDataReader2.GetOrdinal("cnt");
-						while (sqlDataReader2.Read())
+						using SqlDataReader countReader = ExecuteCommand(countCommand);
+						int cntOrdinal = countReader.GetOrdinal("cnt");
+						while (countReader.Read())
 						{
 							// Only the single COUNT row is read. A NULL count maps to 0.
-							result = (sqlDataReader2.IsDBNull(ordinal2) ? 0 : sqlDataReader2.GetInt32(ordinal2));
+							result = (countReader.IsDBNull(cntOrdinal) ? 0 : countReader.GetInt32(cntOrdinal));
 							break;
 						}
 					}
@@ -168,22 +168,22 @@ namespace SOLVEREN
 		public static void GetWebFilesList(string rootUrl, BlockingQueue<FileMetadataSql> fileQueue, DateTime? modifiedSince = null)
 		{
 			ParseURL(rootUrl, out var dirName, out var leafName);
-			using (SPSite sPSite = new SPSite(rootUrl))
+			using (SPSite site = new SPSite(rootUrl))
 			{
 				// The URL prefix is taken as in GetWebFilesAndVersionsList, so a host-named site
 				// collection keeps its own host.
-				string responseUri = (sPSite.HostHeaderIsSiteName ? (sPSite.PrimaryUri.Scheme + "://" + sPSite.PrimaryUri.Authority + "/") : sPSite.WebApplication.GetResponseUri((SPUrlZone)0).ToString());
-				Guid id = sPSite.ContentDatabase.Id;
-				Guid b = Guid.Empty;
-				bool flag = false;
-				// num is the retry state. 0 is the first pass. 1 means a retry that skips rows
-				// until it reaches the last enqueued id held in b. 2 means that id has been found
-				// and enqueuing has resumed. 3 means no further retry is allowed.
-				int num = 0;
+				string urlPrefix = (site.HostHeaderIsSiteName ? (site.PrimaryUri.Scheme + "://" + site.PrimaryUri.Authority + "/") : site.WebApplication.GetResponseUri(SPUrlZone.Default).ToString());
+				Guid dbId = site.ContentDatabase.Id;
+				Guid lastEnqueuedId = Guid.Empty;
+				bool retry = false;
+				// 0 is the first pass. 1 means a retry that skips rows until it reaches
+				// lastEnqueuedId. 2 means that id has been found and enqueuing has resumed. 3 means
+				// no further retry is allowed.
+				int retryState = 0;
 				do
 				{
-					flag = false;
-					using SqlConnection sqlConnection = new SqlConnection(ShpDBStringManager.GetDBConnectionString(sPSite));
+					retry = false;
+					using SqlConnection sqlConnection = new SqlConnection(ShpDBStringManager.GetDBConnectionString(site));
 					try
 					{
 						sqlConnection.Open();
@@ -191,7 +191,7 @@ namespace SOLVEREN
 						{
 							using SqlCommand sqlCommand = new SqlCommand(modifiedSince.HasValue ? "WITH wbs(Id) AS\r\n                                      (SELECT Id\r\n                                      FROM AllWebs\r\n                                      WHERE Id = (SELECT TOP 1 WebId FROM AllDocs WHERE SiteId = @SiteId AND DeleteTransactionId = 0x AND DirName = @DirName AND LeafName = @LeafName AND Type = 2)\r\n                                        AND DeleteTransactionId = 0x\r\n                                      UNION ALL\r\n                                      SELECT w.Id\r\n                                      FROM AllWebs AS w, wbs\r\n                                      WHERE w.SiteId = @SiteId\r\n                                        AND wbs.Id = w.ParentWebId\r\n                                        AND w.DeleteTransactionId = 0x)\r\n                                    SELECT ad.Id, ad.DirName, ad.LeafName, ad.UIVersion, ad.InternalVersion, ad.Size, ad.DocFlags, ad.TimeLastModified, ad.SetupPathVersion, ad.SetupPath, ISNULL(ad.SetupPathUser,  ud.tp_Login) ModifiedBy\r\n                                    FROM wbs\r\n                                    INNER JOIN AllDocs ad ON ad.SiteId = @SiteId AND wbs.Id = ad.WebId AND ad.IsCurrentVersion = 1 AND ad.DeleteTransactionId = 0x AND ad.Type = 0 AND ad.TimeLastModified >= @ModifiedSince\r\n                                    LEFT OUTER JOIN (SELECT aud.tp_DocId, aud.tp_UIVersion, ui.tp_Login\r\n                                      FROM AllUserData aud, UserInfo ui\r\n                                      WHERE aud.tp_SiteId = @SiteId\r\n                                        AND aud.tp_SiteId = ui.tp_SiteID\r\n                                        AND aud.tp_Editor = ui.tp_id) ud ON ad.id = ud.tp_DocId AND ad.UIVersion = ud.tp_UIVersion\r\n                                    ORDER BY ad.DirName, ad.LeafName" : "WITH wbs(Id) AS\r\n                                      (SELECT Id\r\n                                      FROM AllWebs\r\n                                      WHERE Id = (SELECT TOP 1 WebId FROM AllDocs WHERE SiteId = @SiteId AND DeleteTransactionId = 0x AND DirName = @DirName AND LeafName = @LeafName AND Type = 2)\r\n                                        AND DeleteTransactionId = 0x\r\n                                      UNION ALL\r\n                                      SELECT w.Id\r\n                                      FROM AllWebs AS w, wbs\r\n                                      WHERE w.SiteId = @SiteId\r\n                                        AND wbs.Id = w.ParentWebId\r\n                                        AND w.DeleteTransactionId = 0x)\r\n                                    SELECT ad.Id, ad.DirName, ad.LeafName, ad.UIVersion, ad.InternalVersion, ad.Size, ad.DocFlags, ad.TimeLastModified, ad.SetupPathVersion, ad.SetupPath, ISNULL(ad.SetupPathUser,  ud.tp_Login) ModifiedBy\r\n                                    FROM wbs\r\n                                    INNER JOIN AllDocs ad ON ad.SiteId = @SiteId AND wbs.Id = ad.WebId AND ad.IsCurrentVersion = 1 AND ad.DeleteTransactionId = 0x AND ad.Type = 0\r\n                                    LEFT OUTER JOIN (SELECT aud.tp_DocId, aud.tp_UIVersion, ui.tp_Login\r\n                                      FROM AllUserData aud, UserInfo ui\r\n                                      WHERE aud.tp_SiteId = @SiteId\r\n                                        AND aud.tp_SiteId = ui.tp_SiteID\r\n                                        AND aud.tp_Editor = ui.tp_id) ud ON ad.id = ud.tp_DocId AND ad.UIVersion = ud.tp_UIVersion\r\n                                    ORDER BY ad.DirName, ad.LeafName", sqlConnection, transaction);
 							sqlCommand.CommandTimeout = SqlCommandTimeout;
-							sqlCommand.Parameters.Add("@SiteId", SqlDbType.UniqueIdentifier).Value = sPSite.ID;
+							sqlCommand.Parameters.Add("@SiteId", SqlDbType.UniqueIdentifier).Value = site.ID;
 							sqlCommand.Parameters.Add("@DirName", SqlDbType.NVarChar).Value = dirName;
 							sqlCommand.Parameters.Add("@LeafName", SqlDbType.NVarChar).Value = leafName;
 							if (modifiedSince.HasValue)
@@ -199,57 +199,57 @@ namespace SOLVEREN
 								sqlCommand.Parameters.Add("@ModifiedSince", SqlDbType.DateTime).Value = modifiedSince;
 							}
 							using SqlDataReader sqlDataReader = ExecuteCommand(sqlCommand);
-							int ordinal = sqlDataReader.GetOrdinal("Id");
-							int ordinal2 = sqlDataReader.GetOrdinal("DirName");
-							int ordinal3 = sqlDataReader.GetOrdinal("LeafName");
-							int ordinal4 = sqlDataReader.GetOrdinal("UIVersion");
-							int ordinal5 = sqlDataReader.GetOrdinal("InternalVersion");
-							int ordinal6 = sqlDataReader.GetOrdinal("Size");
-							int ordinal7 = sqlDataReader.GetOrdinal("DocFlags");
-							int ordinal8 = sqlDataReader.GetOrdinal("TimeLastModified");
-							int ordinal9 = sqlDataReader.GetOrdinal("SetupPathVersion");
-							int ordinal10 = sqlDataReader.GetOrdinal("SetupPath");
-							int ordinal11 = sqlDataReader.GetOrdinal("ModifiedBy");
+							int idOrdinal = sqlDataReader.GetOrdinal("Id");
+							int dirNameOrdinal = sqlDataReader.GetOrdinal("DirName");
+							int leafNameOrdinal = sqlDataReader.GetOrdinal("LeafName");
+							int uiVersionOrdinal = sqlDataReader.GetOrdinal("UIVersion");
+							int internalVersionOrdinal = sqlDataReader.GetOrdinal("InternalVersion");
+							int sizeOrdinal = sqlDataReader.GetOrdinal("Size");
+							int docFlagsOrdinal = sqlDataReader.GetOrdinal("DocFlags");
+							int timeLastModifiedOrdinal = sqlDataReader.GetOrdinal("TimeLastModified");
+							int setupPathVersionOrdinal = sqlDataReader.GetOrdinal("SetupPathVersion");
+							int setupPathOrdinal = sqlDataReader.GetOrdinal("SetupPath");
+							int modifiedByOrdinal = sqlDataReader.GetOrdinal("ModifiedBy");
 							while (sqlDataReader.Read())
 							{
 								// On a resume pass, rows are skipped up to and including the one
-								// whose id equals b. Enqueuing starts again with the next row. If
-								// nothing had been enqueued yet (b is empty), the state goes
+								// whose id equals lastEnqueuedId. Enqueuing starts again with the
+								// next row. If nothing had been enqueued yet, the state goes
 								// straight to 3 and every row is emitted.
-								if (num == 1)
+								if (retryState == 1)
 								{
-									if (b == Guid.Empty)
+									if (lastEnqueuedId == Guid.Empty)
 									{
-										num = 3;
+										retryState = 3;
 									}
 									else
 									{
-										if (b == sqlDataReader.GetGuid(ordinal))
+										if (lastEnqueuedId == sqlDataReader.GetGuid(idOrdinal))
 										{
-											num = 2;
+											retryState = 2;
 										}
 										// The matching row itself is skipped because it was
 										// already enqueued before the failure.
 										continue;
 									}
 								}
-								FileMetadataSql fileMetadataSql = new FileMetadataSql(sqlDataReader.GetGuid(ordinal), id, responseUri + (sqlDataReader.IsDBNull(ordinal2) ? string.Empty : sqlDataReader.GetString(ordinal2)), sqlDataReader.IsDBNull(ordinal3) ? string.Empty : sqlDataReader.GetString(ordinal3), sqlDataReader.IsDBNull(ordinal4) ? 0 : sqlDataReader.GetInt32(ordinal4), sqlDataReader.IsDBNull(ordinal5) ? 0 : sqlDataReader.GetInt32(ordinal5), sqlDataReader.IsDBNull(ordinal6) ? 0 : sqlDataReader.GetInt32(ordinal6), sqlDataReader.IsDBNull(ordinal7) ? 0 : sqlDataReader.GetInt32(ordinal7), sqlDataReader.IsDBNull(ordinal8) ? DateTime.Now : sqlDataReader.GetDateTime(ordinal8), sqlDataReader.IsDBNull(ordinal9) ? ((byte)0) : sqlDataReader.GetByte(ordinal9), sqlDataReader.IsDBNull(ordinal10) ? string.Empty : sqlDataReader.GetString(ordinal10), sqlDataReader.IsDBNull(ordinal11) ? string.Empty : sqlDataReader.GetString(ordinal11));
+								FileMetadataSql fileMetadataSql = new FileMetadataSql(sqlDataReader.GetGuid(idOrdinal), dbId, urlPrefix + (sqlDataReader.IsDBNull(dirNameOrdinal) ? string.Empty : sqlDataReader.GetString(dirNameOrdinal)), sqlDataReader.IsDBNull(leafNameOrdinal) ? string.Empty : sqlDataReader.GetString(leafNameOrdinal), sqlDataReader.IsDBNull(uiVersionOrdinal) ? 0 : sqlDataReader.GetInt32(uiVersionOrdinal), sqlDataReader.IsDBNull(internalVersionOrdinal) ? 0 : sqlDataReader.GetInt32(internalVersionOrdinal), sqlDataReader.IsDBNull(sizeOrdinal) ? 0 : sqlDataReader.GetInt32(sizeOrdinal), sqlDataReader.IsDBNull(docFlagsOrdinal) ? 0 : sqlDataReader.GetInt32(docFlagsOrdinal), sqlDataReader.IsDBNull(timeLastModifiedOrdinal) ? DateTime.Now : sqlDataReader.GetDateTime(timeLastModifiedOrdinal), sqlDataReader.IsDBNull(setupPathVersionOrdinal) ? ((byte)0) : sqlDataReader.GetByte(setupPathVersionOrdinal), sqlDataReader.IsDBNull(setupPathOrdinal) ? string.Empty : sqlDataReader.GetString(setupPathOrdinal), sqlDataReader.IsDBNull(modifiedByOrdinal) ? string.Empty : sqlDataReader.GetString(modifiedByOrdinal));
 								Logger.LogDbgToFile("File from DB to enq: " + fileMetadataSql.name);
 								fileQueue.Enqueue(fileMetadataSql);
-								// b records the last id handed to the queue, so that a later retry
-								// knows where to resume.
-								b = fileMetadataSql.Id;
+								// The last id handed to the queue, so that a later retry knows where
+								// to resume.
+								lastEnqueuedId = fileMetadataSql.Id;
 								CheckForPause();
 							}
 						}
-						// The resume pass ended without ever finding b, for example because that
-						// file was deleted in between. The method then re-reads everything from
-						// the start once more, with no further retry, so earlier files are
-						// enqueued again.
-						if (num == 1)
+						// The resume pass ended without ever finding lastEnqueuedId, for example
+						// because that file was deleted in between. The method then re-reads
+						// everything from the start once more, with no further retry, so earlier
+						// files are enqueued again.
+						if (retryState == 1)
 						{
-							num = 3;
-							flag = true;
+							retryState = 3;
+							retry = true;
 						}
 					}
 					catch (SqlException ex)
@@ -258,18 +258,18 @@ namespace SOLVEREN
 						// Only the first failure (state 0) and a failure after a successful resume
 						// (state 2) trigger another pass. A failure while still skipping (state 1)
 						// or in state 3 is rethrown to the caller.
-						if (num == 0 || num == 2)
+						if (retryState == 0 || retryState == 2)
 						{
-							flag = true;
-							num++;
-							// continue inside a do-while jumps to the while (flag) test, so the
+							retry = true;
+							retryState++;
+							// continue inside a do-while jumps to the while (retry) test, so the
 							// loop runs again with the incremented state.
 							continue;
 						}
 						throw;
 					}
 				}
-				while (flag);
+				while (retry);
 			}
 		}
 
@@ -282,21 +282,21 @@ namespace SOLVEREN
 		public static void GetWebFilesAndVersionsList(string rootUrl, BlockingQueue<FileMetadataSql> fileQueue, DateTime? modifiedSince = null)
 		{
 			ParseURL(rootUrl, out var dirName, out var leafName);
-			using (SPSite sPSite = new SPSite(rootUrl))
+			using (SPSite site = new SPSite(rootUrl))
 			{
-				Logger.LogDbgToFile("Crawler site " + sPSite.Url);
+				Logger.LogDbgToFile("Crawler site " + site.Url);
 				// For host-named site collections, the URL prefix is the scheme and authority of
 				// the site's primary URI. Otherwise it is the default-zone response URI of the web
 				// application.
-				string text = (sPSite.HostHeaderIsSiteName ? (sPSite.PrimaryUri.Scheme + "://" + sPSite.PrimaryUri.Authority + "/") : sPSite.WebApplication.GetResponseUri((SPUrlZone)0).ToString());
-				Guid id = sPSite.ContentDatabase.Id;
-				Guid empty = Guid.Empty;
-				bool flag = false;
-				int num = 0;
+				string urlPrefix = (site.HostHeaderIsSiteName ? (site.PrimaryUri.Scheme + "://" + site.PrimaryUri.Authority + "/") : site.WebApplication.GetResponseUri(SPUrlZone.Default).ToString());
+				Guid dbId = site.ContentDatabase.Id;
+				Guid lastEnqueuedId = Guid.Empty;
+				bool retry = false;
+				int retryState = 0;
 				do
 				{
-					flag = false;
-					using SqlConnection sqlConnection = new SqlConnection(ShpDBStringManager.GetDBConnectionString(sPSite));
+					retry = false;
+					using SqlConnection sqlConnection = new SqlConnection(ShpDBStringManager.GetDBConnectionString(site));
 					try
 					{
 						sqlConnection.Open();
@@ -304,7 +304,7 @@ namespace SOLVEREN
 						{
 							using SqlCommand sqlCommand = new SqlCommand(modifiedSince.HasValue ? "WITH wbs(Id) AS\r\n                                      (SELECT Id\r\n                                      FROM AllWebs\r\n                                      WHERE Id = (SELECT TOP 1 WebId FROM AllDocs WHERE SiteId = @SiteId AND DeleteTransactionId = 0x AND DirName = @DirName AND LeafName = @LeafName AND Type = 2)\r\n                                        AND DeleteTransactionId = 0x\r\n                                      UNION ALL\r\n                                      SELECT w.Id\r\n                                      FROM AllWebs AS w, wbs\r\n                                      WHERE w.SiteId = @SiteId\r\n                                        AND wbs.Id = w.ParentWebId\r\n                                        AND w.DeleteTransactionId = 0x)\r\n                                    SELECT ad.Id, ad.DirName, ad.LeafName, v.UIVersion, v.InternalVersion, v.IsCurrentVersion, v.Size, v.DocFlags, v.TimeCreated, ad.SetupPathVersion, ad.SetupPath, ISNULL(ad.SetupPathUser,  ud.tp_Login) ModifiedBy\r\n                                    FROM wbs\r\n                                    INNER JOIN AllDocs ad on ad.SiteId = @SiteId AND wbs.Id = ad.WebId AND ad.IsCurrentVersion = 1 AND ad.DeleteTransactionId = 0x AND ad.Type = 0 AND ad.TimeLastModified >= @ModifiedSince\r\n                                    INNER JOIN (SELECT Id, UIVersion, InternalVersion, IsCurrentVersion, TimeLastModified AS TimeCreated, DocFlags, Size\r\n                                      FROM AllDocs\r\n                                      WHERE SiteId = @SiteId\r\n                                        AND DeleteTransactionId = 0x\r\n                                      UNION ALL\r\n                                      SELECT Id, UIVersion, InternalVersion, CAST(0 AS BIT), TimeCreated, DocFlags, Size\r\n                                      FROM AllDocVersions\r\n                                      WHERE SiteId = @SiteId\r\n                                        AND DeleteTransactionId = 0x) v ON ad.Id = v.Id\r\n                                    LEFT OUTER JOIN (SELECT aud.tp_DocId, aud.tp_UIVersion, ui.tp_Login\r\n                                      FROM AllUserData aud, UserInfo ui\r\n                                      WHERE aud.tp_SiteId = @SiteId\r\n                                        AND aud.tp_SiteId = ui.tp_SiteID\r\n                                        AND aud.tp_Editor = ui.tp_id) ud ON v.id = ud.tp_DocId AND v.UIVersion = ud.tp_UIVersion\r\n                                    ORDER BY ad.DirName, ad.LeafName, v.UIVersion" : "WITH wbs(Id) AS\r\n                                      (SELECT Id\r\n                                      FROM AllWebs\r\n                                      WHERE Id = (SELECT TOP 1 WebId FROM AllDocs WHERE SiteId = @SiteId AND DeleteTransactionId = 0x AND DirName = @DirName AND LeafName = @LeafName AND Type = 2)\r\n                                        AND DeleteTransactionId = 0x\r\n                                      UNION ALL\r\n                                      SELECT w.Id\r\n                                      FROM AllWebs AS w, wbs\r\n                                      WHERE w.SiteId = @SiteId\r\n                                        AND wbs.Id = w.ParentWebId\r\n                                        AND w.DeleteTransactionId = 0x)\r\n                                    SELECT ad.Id, ad.DirName, ad.LeafName, v.UIVersion, v.InternalVersion, v.IsCurrentVersion, v.Size, v.DocFlags, v.TimeCreated, ad.SetupPathVersion, ad.SetupPath, ISNULL(ad.SetupPathUser,  ud.tp_Login) ModifiedBy\r\n                                    FROM wbs\r\n                                    INNER JOIN AllDocs ad on ad.SiteId = @SiteId AND wbs.Id = ad.WebId AND ad.IsCurrentVersion = 1 AND DeleteTransactionId = 0x AND Type = 0\r\n                                    INNER JOIN (SELECT Id, UIVersion, InternalVersion, IsCurrentVersion, TimeLastModified AS TimeCreated, DocFlags, Size\r\n                                      FROM AllDocs\r\n                                      WHERE SiteId = @SiteId\r\n                                        AND DeleteTransactionId = 0x\r\n                                      UNION ALL\r\n                                      SELECT Id, UIVersion, InternalVersion, CAST(0 AS BIT), TimeCreated, DocFlags, Size\r\n                                      FROM AllDocVersions\r\n                                      WHERE SiteId = @SiteId\r\n                                        AND DeleteTransactionId = 0x) v ON ad.Id = v.Id\r\n                                    LEFT OUTER JOIN (SELECT aud.tp_DocId, aud.tp_UIVersion, ui.tp_Login\r\n                                      FROM AllUserData aud, UserInfo ui\r\n                                      WHERE aud.tp_SiteId = @SiteId\r\n                                        AND aud.tp_SiteId = ui.tp_SiteID\r\n                                        AND aud.tp_Editor = ui.tp_id) ud ON v.id = ud.tp_DocId AND v.UIVersion = ud.tp_UIVersion\r\n                                    ORDER BY ad.DirName, ad.LeafName, v.UIVersion", sqlConnection, transaction);
 							sqlCommand.CommandTimeout = SqlCommandTimeout;
-							sqlCommand.Parameters.Add("@SiteId", SqlDbType.UniqueIdentifier).Value = sPSite.ID;
+							sqlCommand.Parameters.Add("@SiteId", SqlDbType.UniqueIdentifier).Value = site.ID;
 							sqlCommand.Parameters.Add("@DirName", SqlDbType.NVarChar).Value = dirName;
 							sqlCommand.Parameters.Add("@LeafName", SqlDbType.NVarChar).Value = leafName;
 							if (modifiedSince.HasValue)
@@ -312,20 +312,20 @@ namespace SOLVEREN
 								sqlCommand.Parameters.Add("@ModifiedSince", SqlDbType.DateTime).Value = modifiedSince;
 							}
 							using SqlDataReader sqlDataReader = ExecuteCommand(sqlCommand);
-							int ordinal = sqlDataReader.GetOrdinal("Id");
-							int ordinal2 = sqlDataReader.GetOrdinal("DirName");
-							int ordinal3 = sqlDataReader.GetOrdinal("LeafName");
-							int ordinal4 = sqlDataReader.GetOrdinal("UIVersion");
-							int ordinal5 = sqlDataReader.GetOrdinal("InternalVersion");
-							int ordinal6 = sqlDataReader.GetOrdinal("IsCurrentVersion");
-							int ordinal7 = sqlDataReader.GetOrdinal("Size");
-							int ordinal8 = sqlDataReader.GetOrdinal("DocFlags");
-							int ordinal9 = sqlDataReader.GetOrdinal("TimeCreated");
-							int ordinal10 = sqlDataReader.GetOrdinal("SetupPathVersion");
-							int ordinal11 = sqlDataReader.GetOrdinal("SetupPath");
-							int ordinal12 = sqlDataReader.GetOrdinal("ModifiedBy");
+							int idOrdinal = sqlDataReader.GetOrdinal("Id");
+							int dirNameOrdinal = sqlDataReader.GetOrdinal("DirName");
+							int leafNameOrdinal = sqlDataReader.GetOrdinal("LeafName");
+							int uiVersionOrdinal = sqlDataReader.GetOrdinal("UIVersion");
+							int internalVersionOrdinal = sqlDataReader.GetOrdinal("InternalVersion");
+							int isCurrentVersionOrdinal = sqlDataReader.GetOrdinal("IsCurrentVersion");
+							int sizeOrdinal = sqlDataReader.GetOrdinal("Size");
+							int docFlagsOrdinal = sqlDataReader.GetOrdinal("DocFlags");
+							int timeCreatedOrdinal = sqlDataReader.GetOrdinal("TimeCreated");
+							int setupPathVersionOrdinal = sqlDataReader.GetOrdinal("SetupPathVersion");
+							int setupPathOrdinal = sqlDataReader.GetOrdinal("SetupPath");
+							int modifiedByOrdinal = sqlDataReader.GetOrdinal("ModifiedBy");
 							FileMetadataSql fileMetadataSql = null;
-							List<FileVersionMetadataSql> list = null;
+							List<FileVersionMetadataSql> versions = null;
 							Logger.LogDbgToFile("File prod versions evaluation:");
 							Logger.ShiftIndentation(1);
 							while (sqlDataReader.Read())
@@ -334,46 +334,46 @@ namespace SOLVEREN
 								// only at the current-version row of the last enqueued id, because
 								// that is the row that caused the enqueue. Its history rows, which
 								// share the id, are skipped as well.
-								if (num == 1)
+								if (retryState == 1)
 								{
-									if (empty == Guid.Empty)
+									if (lastEnqueuedId == Guid.Empty)
 									{
-										num = 3;
+										retryState = 3;
 									}
 									else
 									{
-										if (!(empty == sqlDataReader.GetGuid(ordinal)))
+										if (!(lastEnqueuedId == sqlDataReader.GetGuid(idOrdinal)))
 										{
 											continue;
 										}
-										if (!(!sqlDataReader.IsDBNull(ordinal6) && sqlDataReader.GetBoolean(ordinal6)))
+										if (!(!sqlDataReader.IsDBNull(isCurrentVersionOrdinal) && sqlDataReader.GetBoolean(isCurrentVersionOrdinal)))
 										{
 											continue;
 										}
-										num = 2;
+										retryState = 2;
 										continue;
 									}
 								}
 								// A change of id starts a new file and a fresh version list. Rows
 								// of the same id keep adding to the same objects.
-								if (fileMetadataSql == null || fileMetadataSql.Id != sqlDataReader.GetGuid(ordinal))
+								if (fileMetadataSql == null || fileMetadataSql.Id != sqlDataReader.GetGuid(idOrdinal))
 								{
-									fileMetadataSql = new FileMetadataSql(sqlDataReader.GetGuid(ordinal));
-									list = new List<FileVersionMetadataSql>();
+									fileMetadataSql = new FileMetadataSql(sqlDataReader.GetGuid(idOrdinal));
+									versions = new List<FileVersionMetadataSql>();
 								}
 								// Only the current-version row fills the file and enqueues it. Any
 								// history rows read for this id before it have already been added
 								// to list. History rows that come after it are still added to the
 								// same list object, which is already attached to the queued file.
-								if (!sqlDataReader.IsDBNull(ordinal6) && sqlDataReader.GetBoolean(ordinal6))
+								if (!sqlDataReader.IsDBNull(isCurrentVersionOrdinal) && sqlDataReader.GetBoolean(isCurrentVersionOrdinal))
 								{
 									// A NULL Size on the current row becomes 1, while on history
 									// rows it becomes 0.
-									fileMetadataSql.FillData(id, text + (sqlDataReader.IsDBNull(ordinal2) ? string.Empty : sqlDataReader.GetString(ordinal2)), sqlDataReader.IsDBNull(ordinal3) ? string.Empty : sqlDataReader.GetString(ordinal3), sqlDataReader.IsDBNull(ordinal4) ? 0 : sqlDataReader.GetInt32(ordinal4), sqlDataReader.IsDBNull(ordinal5) ? 0 : sqlDataReader.GetInt32(ordinal5), sqlDataReader.IsDBNull(ordinal7) ? 1 : sqlDataReader.GetInt32(ordinal7), sqlDataReader.IsDBNull(ordinal8) ? 0 : sqlDataReader.GetInt32(ordinal8), sqlDataReader.IsDBNull(ordinal9) ? DateTime.Now : sqlDataReader.GetDateTime(ordinal9), sqlDataReader.IsDBNull(ordinal10) ? ((byte)0) : sqlDataReader.GetByte(ordinal10), sqlDataReader.IsDBNull(ordinal11) ? string.Empty : sqlDataReader.GetString(ordinal11), sqlDataReader.IsDBNull(ordinal12) ? string.Empty : sqlDataReader.GetString(ordinal12));
-									fileMetadataSql.Versions = list;
+									fileMetadataSql.FillData(dbId, urlPrefix + (sqlDataReader.IsDBNull(dirNameOrdinal) ? string.Empty : sqlDataReader.GetString(dirNameOrdinal)), sqlDataReader.IsDBNull(leafNameOrdinal) ? string.Empty : sqlDataReader.GetString(leafNameOrdinal), sqlDataReader.IsDBNull(uiVersionOrdinal) ? 0 : sqlDataReader.GetInt32(uiVersionOrdinal), sqlDataReader.IsDBNull(internalVersionOrdinal) ? 0 : sqlDataReader.GetInt32(internalVersionOrdinal), sqlDataReader.IsDBNull(sizeOrdinal) ? 1 : sqlDataReader.GetInt32(sizeOrdinal), sqlDataReader.IsDBNull(docFlagsOrdinal) ? 0 : sqlDataReader.GetInt32(docFlagsOrdinal), sqlDataReader.IsDBNull(timeCreatedOrdinal) ? DateTime.Now : sqlDataReader.GetDateTime(timeCreatedOrdinal), sqlDataReader.IsDBNull(setupPathVersionOrdinal) ? ((byte)0) : sqlDataReader.GetByte(setupPathVersionOrdinal), sqlDataReader.IsDBNull(setupPathOrdinal) ? string.Empty : sqlDataReader.GetString(setupPathOrdinal), sqlDataReader.IsDBNull(modifiedByOrdinal) ? string.Empty : sqlDataReader.GetString(modifiedByOrdinal));
+									fileMetadataSql.Versions = versions;
 									try
 									{
-										Logger.LogDbgToFile("File from DB to enq: " + fileMetadataSql.name + ((list != null) ? string.Format(", versions: {0}", list.Count) : ""));
+										Logger.LogDbgToFile("File from DB to enq: " + fileMetadataSql.name + ((versions != null) ? string.Format(", versions: {0}", versions.Count) : ""));
 										fileQueue.Enqueue(fileMetadataSql);
 									}
 									catch (QueueCompleteException)
@@ -385,7 +385,7 @@ namespace SOLVEREN
 										sqlDataReader.Close();
 										throw;
 									}
-									empty = fileMetadataSql.Id;
+									lastEnqueuedId = fileMetadataSql.Id;
 									CheckForPause();
 								}
 								else
@@ -393,34 +393,34 @@ namespace SOLVEREN
 									// History rows use the row's own editor login, falling back to
 									// the file's modifiedBy. This relies on the file object for
 									// this id already existing, which the id check above ensures.
-									list.Add(new FileVersionMetadataSql(fileMetadataSql, sqlDataReader.IsDBNull(ordinal4) ? 0 : sqlDataReader.GetInt32(ordinal4), sqlDataReader.IsDBNull(ordinal5) ? 0 : sqlDataReader.GetInt32(ordinal5), sqlDataReader.IsDBNull(ordinal9) ? DateTime.Now : sqlDataReader.GetDateTime(ordinal9), sqlDataReader.IsDBNull(ordinal8) ? 0 : sqlDataReader.GetInt32(ordinal8), sqlDataReader.IsDBNull(ordinal7) ? 0 : sqlDataReader.GetInt32(ordinal7), sqlDataReader.IsDBNull(ordinal12) ? fileMetadataSql.modifiedBy : sqlDataReader.GetString(ordinal12)));
-									Logger.LogDbgToFile("version: " + list[list.Count - 1].VersionLabel());
+									versions.Add(new FileVersionMetadataSql(fileMetadataSql, sqlDataReader.IsDBNull(uiVersionOrdinal) ? 0 : sqlDataReader.GetInt32(uiVersionOrdinal), sqlDataReader.IsDBNull(internalVersionOrdinal) ? 0 : sqlDataReader.GetInt32(internalVersionOrdinal), sqlDataReader.IsDBNull(timeCreatedOrdinal) ? DateTime.Now : sqlDataReader.GetDateTime(timeCreatedOrdinal), sqlDataReader.IsDBNull(docFlagsOrdinal) ? 0 : sqlDataReader.GetInt32(docFlagsOrdinal), sqlDataReader.IsDBNull(sizeOrdinal) ? 0 : sqlDataReader.GetInt32(sizeOrdinal), sqlDataReader.IsDBNull(modifiedByOrdinal) ? fileMetadataSql.modifiedBy : sqlDataReader.GetString(modifiedByOrdinal)));
+									Logger.LogDbgToFile("version: " + versions[versions.Count - 1].VersionLabel());
 								}
 							}
 							Logger.ShiftIndentation(-1);
 						}
 						// Same recovery as GetWebFilesList. If the resume target was never found,
 						// one last full pass runs, and it can enqueue files again.
-						if (num == 1)
+						if (retryState == 1)
 						{
-							num = 3;
-							flag = true;
+							retryState = 3;
+							retry = true;
 						}
 					}
 					catch (SqlException ex)
 					{
 						Logger.LogError(REPORT_ERROR_CODE.DIRECT_SQL_ACCESS, rootUrl, ex);
 						// Only states 0 and 2 retry; any other state rethrows the SqlException.
-						if (num == 0 || num == 2)
+						if (retryState == 0 || retryState == 2)
 						{
-							flag = true;
-							num++;
+							retry = true;
+							retryState++;
 							continue;
 						}
 						throw;
 					}
 				}
-				while (flag);
+				while (retry);
 			}
 		}
 
@@ -434,8 +434,8 @@ namespace SOLVEREN
 			// The list is attached to the file before the query runs. If the read fails, the file
 			// is left holding an empty or partly filled Versions list, and the exception is still
 			// rethrown.
-			List<FileVersionMetadataSql> list = new List<FileVersionMetadataSql>();
-			file.Versions = list;
+			List<FileVersionMetadataSql> versions = new List<FileVersionMetadataSql>();
+			file.Versions = versions;
 			using (SqlConnection sqlConnection = new SqlConnection(ShpDBStringManager.GetDBConnectionString(file.dbId)))
 			{
 				try
@@ -447,17 +447,17 @@ namespace SOLVEREN
 						sqlCommand.CommandTimeout = SqlCommandTimeout;
 						sqlCommand.Parameters.Add("@FileId", SqlDbType.UniqueIdentifier).Value = file.Id;
 						using SqlDataReader sqlDataReader = ExecuteCommand(sqlCommand);
-						int ordinal = sqlDataReader.GetOrdinal("UIVersion");
-						int ordinal2 = sqlDataReader.GetOrdinal("InternalVersion");
-						int ordinal3 = sqlDataReader.GetOrdinal("TimeCreated");
-						int ordinal4 = sqlDataReader.GetOrdinal("DocFlags");
-						int ordinal5 = sqlDataReader.GetOrdinal("Size");
-						int ordinal6 = sqlDataReader.GetOrdinal("CreatedBy");
+						int uiVersionOrdinal = sqlDataReader.GetOrdinal("UIVersion");
+						int internalVersionOrdinal = sqlDataReader.GetOrdinal("InternalVersion");
+						int timeCreatedOrdinal = sqlDataReader.GetOrdinal("TimeCreated");
+						int docFlagsOrdinal = sqlDataReader.GetOrdinal("DocFlags");
+						int sizeOrdinal = sqlDataReader.GetOrdinal("Size");
+						int createdByOrdinal = sqlDataReader.GetOrdinal("CreatedBy");
 						while (sqlDataReader.Read())
 						{
 							// A version with no editor login falls back to the file's own
 							// modifiedBy. A NULL TimeCreated becomes the local time at read.
-							list.Add(new FileVersionMetadataSql(file, sqlDataReader.IsDBNull(ordinal) ? 0 : sqlDataReader.GetInt32(ordinal), sqlDataReader.IsDBNull(ordinal2) ? 0 : sqlDataReader.GetInt32(ordinal2), sqlDataReader.IsDBNull(ordinal3) ? DateTime.Now : sqlDataReader.GetDateTime(ordinal3), sqlDataReader.IsDBNull(ordinal4) ? 0 : sqlDataReader.GetInt32(ordinal4), sqlDataReader.IsDBNull(ordinal5) ? 0 : sqlDataReader.GetInt32(ordinal5), sqlDataReader.IsDBNull(ordinal6) ? file.modifiedBy : sqlDataReader.GetString(ordinal6)));
+							versions.Add(new FileVersionMetadataSql(file, sqlDataReader.IsDBNull(uiVersionOrdinal) ? 0 : sqlDataReader.GetInt32(uiVersionOrdinal), sqlDataReader.IsDBNull(internalVersionOrdinal) ? 0 : sqlDataReader.GetInt32(internalVersionOrdinal), sqlDataReader.IsDBNull(timeCreatedOrdinal) ? DateTime.Now : sqlDataReader.GetDateTime(timeCreatedOrdinal), sqlDataReader.IsDBNull(docFlagsOrdinal) ? 0 : sqlDataReader.GetInt32(docFlagsOrdinal), sqlDataReader.IsDBNull(sizeOrdinal) ? 0 : sqlDataReader.GetInt32(sizeOrdinal), sqlDataReader.IsDBNull(createdByOrdinal) ? file.modifiedBy : sqlDataReader.GetString(createdByOrdinal)));
 						}
 					}
 				}
@@ -467,7 +467,7 @@ namespace SOLVEREN
 					throw;
 				}
 			}
-			return list.Count;
+			return versions.Count;
 		}
 
 		/// <summary>
@@ -478,9 +478,8 @@ namespace SOLVEREN
 		/// </summary>
 		public static long GetFileContent(CSharedTempStream outStream, FileMetadataSql file, FileVersionMetadataSql version = null)
 		{
-			byte[] array = new byte[4096];
-			int num = 0;
-			long num2 = 0L;
+			byte[] buffer = new byte[4096];
+			int bytesRead = 0;
 			try
 			{
 				if ((file.flags & 0x40) == 0L)
@@ -492,10 +491,9 @@ namespace SOLVEREN
 					if (File.Exists(validSetupPath))
 					{
 						using FileStream fileStream = File.OpenRead(validSetupPath);
-						while ((num = fileStream.Read(array, 0, array.Length)) > 0)
+						while ((bytesRead = fileStream.Read(buffer, 0, buffer.Length)) > 0)
 						{
-							outStream.Write(array, 0, num);
-							num2 += num;
+							outStream.Write(buffer, 0, bytesRead);
 						}
 					}
 					else
@@ -514,9 +512,9 @@ namespace SOLVEREN
 			{
 				throw;
 			}
-			catch (Exception ex2)
+			catch (Exception ex)
 			{
-				Logger.LogError(REPORT_ERROR_CODE.DIRECT_SQL_ACCESS, FileMetadataToStr(file, version), ex2);
+				Logger.LogError(REPORT_ERROR_CODE.DIRECT_SQL_ACCESS, FileMetadataToStr(file, version), ex);
 				// Content has already been written, so retrying would append a second copy after
 				// it. The error is rethrown instead. Only a failure before any byte was written
 				// falls back to the object model.
@@ -537,16 +535,16 @@ namespace SOLVEREN
 		{
 			if (Logger.maxVerbosity == Logger.Verbosity.debug)
 			{
-				string text = "";
+				string parameters = "";
 				foreach (SqlParameter parameter in contentDBCommand.Parameters)
 				{
-					if (text.Length > 0)
+					if (parameters.Length > 0)
 					{
-						text += ", ";
+						parameters += ", ";
 					}
-					text += $"{parameter.ParameterName}:{parameter.SqlValue}";
+					parameters += $"{parameter.ParameterName}:{parameter.SqlValue}";
 				}
-				Logger.LogDbgToFile("Command params: " + text);
+				Logger.LogDbgToFile("Command params: " + parameters);
 			}
 			return contentDBCommand.ExecuteReader(commandBehavior);
 		}
@@ -557,12 +555,12 @@ namespace SOLVEREN
 		/// </summary>
 		private static void GetFileContentBySP(CSharedTempStream outStream, FileMetadataSql file, FileVersionMetadataSql version = null)
 		{
-			byte[] array = new byte[4096];
-			int num = 0;
-			using Stream stream = ((version == null) ? file.GetSPFile().OpenBinaryStream((SPOpenBinaryOptions)4) : version.GetSPFileVersion().OpenBinaryStream());
-			while ((num = stream.Read(array, 0, array.Length)) > 0)
+			byte[] buffer = new byte[4096];
+			int bytesRead = 0;
+			using Stream stream = ((version == null) ? file.GetSPFile().OpenBinaryStream(SPOpenBinaryOptions.SkipVirusScan) : version.GetSPFileVersion().OpenBinaryStream());
+			while ((bytesRead = stream.Read(buffer, 0, buffer.Length)) > 0)
 			{
-				outStream.Write(array, 0, num);
+				outStream.Write(buffer, 0, bytesRead);
 			}
 		}
 
@@ -577,15 +575,15 @@ namespace SOLVEREN
 			{
 				return null;
 			}
-			List<AccountProps> list = new List<AccountProps>();
-			HashSet<string> hashSet = new HashSet<string>();
-			HashSet<string> hashSet2 = new HashSet<string>();
+			List<AccountProps> accounts = new List<AccountProps>();
+			HashSet<string> systemUserIds = new HashSet<string>();
+			HashSet<string> sids = new HashSet<string>();
 			try
 			{
-				SPWebServiceCollection sPWebServiceCollection = new SPWebServiceCollection(SPFarm.Local);
-				foreach (SPWebService item in sPWebServiceCollection)
+				SPWebServiceCollection webServices = new SPWebServiceCollection(SPFarm.Local);
+				foreach (SPWebService webService in webServices)
 				{
-					foreach (SPWebApplication webApplication in item.WebApplications)
+					foreach (SPWebApplication webApplication in webService.WebApplications)
 					{
 						foreach (SPContentDatabase contentDatabase in webApplication.ContentDatabases)
 						{
@@ -595,20 +593,20 @@ namespace SOLVEREN
 							using SqlCommand sqlCommand = new SqlCommand("SELECT distinct u.tp_SystemID systemId, u.tp_Login login\r\n                                    FROM AllSites s,\r\n                                      AllWebs w,\r\n                                      WebMembers m,\r\n                                      UserInfo u\r\n                                    WHERE s.Id = w.SiteId\r\n                                      AND w.Id = m.WebId\r\n                                      AND s.Id = u.tp_SiteID\r\n                                      AND m.UserId = u.tp_ID\r\n                                      AND s.Deleted = 0\r\n                                      AND w.DeleteTransactionId = 0x\r\n                                      AND u.tp_DomainGroup = 0", sqlConnection, transaction);
 							sqlCommand.CommandTimeout = SqlCommandTimeout;
 							using SqlDataReader sqlDataReader = ExecuteCommand(sqlCommand);
-							int ordinal = sqlDataReader.GetOrdinal("systemId");
-							int ordinal2 = sqlDataReader.GetOrdinal("login");
+							int systemIdOrdinal = sqlDataReader.GetOrdinal("systemId");
+							int loginOrdinal = sqlDataReader.GetOrdinal("login");
 							while (sqlDataReader.Read())
 							{
-								if (!sqlDataReader.IsDBNull(ordinal) && !sqlDataReader.IsDBNull(ordinal2))
+								if (!sqlDataReader.IsDBNull(systemIdOrdinal) && !sqlDataReader.IsDBNull(loginOrdinal))
 								{
-									SqlBinary sqlBinary = sqlDataReader.GetSqlBinary(ordinal);
-									AccountProps accountProps = new AccountProps(sqlDataReader.GetString(ordinal2), sqlBinary.Value);
+									SqlBinary sqlBinary = sqlDataReader.GetSqlBinary(systemIdOrdinal);
+									AccountProps accountProps = new AccountProps(sqlDataReader.GetString(loginOrdinal), sqlBinary.Value);
 									// An account is kept only when both its SystemUserID and its
 									// Sid are new. An empty Sid is not deduplicated, so only the
 									// SystemUserID check applies to it.
-									if (hashSet.Add(accountProps.SystemUserID) && (string.IsNullOrEmpty(accountProps.Sid) || hashSet2.Add(accountProps.Sid)))
+									if (systemUserIds.Add(accountProps.SystemUserID) && (string.IsNullOrEmpty(accountProps.Sid) || sids.Add(accountProps.Sid)))
 									{
-										list.Add(accountProps);
+										accounts.Add(accountProps);
 									}
 								}
 							}
@@ -621,7 +619,7 @@ namespace SOLVEREN
 				Logger.LogError(REPORT_ERROR_CODE.DIRECT_SQL_ACCESS, "User counting failed", ex);
 				return null;
 			}
-			return list;
+			return accounts;
 		}
 
 		/// <summary>
@@ -641,7 +639,7 @@ namespace SOLVEREN
 			MemoryStream memoryStream = new MemoryStream(4096);
 			using (BinaryWriter bw = new BinaryWriter(memoryStream, Encoding.Unicode))
 			{
-				SPWebServiceCollection sPWebServiceCollection = new SPWebServiceCollection(SPFarm.Local);
+				SPWebServiceCollection webServices = new SPWebServiceCollection(SPFarm.Local);
 				using SqlConnection sqlConnection = new SqlConnection(ShpDBStringManager.GetConfigDBConnectionString());
 				try
 				{
@@ -650,82 +648,82 @@ namespace SOLVEREN
 					{
 						using SqlCommand sqlCommand = new SqlCommand("SELECT Id, DatabaseId, Path, HostHeaderIsSiteName, Pairing FROM SiteMap WHERE ApplicationId = @AppId AND DeleteTransactionId = 0x ORDER BY Path", sqlConnection, transaction);
 						sqlCommand.CommandTimeout = SqlCommandTimeout;
-						foreach (SPWebService item in sPWebServiceCollection)
+						foreach (SPWebService webService in webServices)
 						{
 							if (displayOnly)
 							{
-								Console.Out.WriteLine("Web service: {0}, {1}, {2}", item.TypeName, item.Name, item.DisplayName);
+								Console.Out.WriteLine("Web service: {0}, {1}, {2}", webService.TypeName, webService.Name, webService.DisplayName);
 							}
-							SPWebApplicationCollection webApplications = item.WebApplications;
+							SPWebApplicationCollection webApplications = webService.WebApplications;
 							if (displayOnly)
 							{
 								Console.Out.WriteLine("Web application count: {0}", webApplications.Count);
 							}
-							foreach (SPWebApplication item2 in webApplications)
+							foreach (SPWebApplication webApplication in webApplications)
 							{
 								if (displayOnly)
 								{
-									Console.Out.WriteLine("Web App: {0}, {1}, {2}, {3}", item2.Name, item2.Status.ToString(), item2.OfficialFileName, item2.OfficialFileUrl);
+									Console.Out.WriteLine("Web App: {0}, {1}, {2}, {3}", webApplication.Name, webApplication.Status.ToString(), webApplication.OfficialFileName, webApplication.OfficialFileUrl);
 								}
 								else
 								{
-									WriteStructureEntry(bw, 0u, item2.Id, item2.DisplayName, null);
+									WriteStructureEntry(bw, 0u, webApplication.Id, webApplication.DisplayName, null);
 								}
-								string text = item2.GetResponseUri((SPUrlZone)0).ToString();
+								string webAppUrl = webApplication.GetResponseUri(SPUrlZone.Default).ToString();
 								// The one command is reused for every web application, so the
 								// previous @AppId has to be removed before it is added again.
 								sqlCommand.Parameters.Clear();
-								sqlCommand.Parameters.Add("@AppId", SqlDbType.UniqueIdentifier).Value = item2.Id;
+								sqlCommand.Parameters.Add("@AppId", SqlDbType.UniqueIdentifier).Value = webApplication.Id;
 								using SqlDataReader sqlDataReader = ExecuteCommand(sqlCommand);
-								int ordinal = sqlDataReader.GetOrdinal("Id");
-								int ordinal2 = sqlDataReader.GetOrdinal("DatabaseId");
-								int ordinal3 = sqlDataReader.GetOrdinal("Path");
-								int ordinal4 = sqlDataReader.GetOrdinal("HostHeaderIsSiteName");
-								int ordinal5 = sqlDataReader.GetOrdinal("Pairing");
+								int idOrdinal = sqlDataReader.GetOrdinal("Id");
+								int databaseIdOrdinal = sqlDataReader.GetOrdinal("DatabaseId");
+								int pathOrdinal = sqlDataReader.GetOrdinal("Path");
+								int hostHeaderIsSiteNameOrdinal = sqlDataReader.GetOrdinal("HostHeaderIsSiteName");
+								int pairingOrdinal = sqlDataReader.GetOrdinal("Pairing");
 								while (sqlDataReader.Read())
 								{
-									bool boolean = sqlDataReader.GetBoolean(ordinal4);
-									string text2 = (boolean ? (((sqlDataReader.GetByte(ordinal5) == 2) ? Uri.UriSchemeHttp : Uri.UriSchemeHttps) + "://" + sqlDataReader.GetString(ordinal3).TrimEnd('/')) : (text.TrimEnd('/') + sqlDataReader.GetString(ordinal3).TrimEnd('/')));
-									Uri uri = new Uri(text2);
+									bool hostHeaderIsSiteName = sqlDataReader.GetBoolean(hostHeaderIsSiteNameOrdinal);
+									string siteUrl = (hostHeaderIsSiteName ? (((sqlDataReader.GetByte(pairingOrdinal) == 2) ? Uri.UriSchemeHttp : Uri.UriSchemeHttps) + "://" + sqlDataReader.GetString(pathOrdinal).TrimEnd('/')) : (webAppUrl.TrimEnd('/') + sqlDataReader.GetString(pathOrdinal).TrimEnd('/')));
+									Uri siteUri = new Uri(siteUrl);
 									if (displayOnly)
 									{
-										Console.Out.WriteLine("  Site: [{0}]", text2);
+										Console.Out.WriteLine("  Site: [{0}]", siteUrl);
 									}
 									else
 									{
-										WriteStructureEntry(bw, 1u, sqlDataReader.GetGuid(ordinal), null, text2);
+										WriteStructureEntry(bw, 1u, sqlDataReader.GetGuid(idOrdinal), null, siteUrl);
 									}
 									processedSites++;
-									using SqlConnection sqlConnection2 = new SqlConnection(ShpDBStringManager.GetDBConnectionString(item2, sqlDataReader.GetGuid(ordinal2)));
+									using SqlConnection contentDBConnection = new SqlConnection(ShpDBStringManager.GetDBConnectionString(webApplication, sqlDataReader.GetGuid(databaseIdOrdinal)));
 									try
 									{
-										sqlConnection2.Open();
-										using TransactionWithLog transaction2 = TransactionWithLog.InitTransaction(sqlConnection2, IsolationLevel.ReadCommitted, "GetWebStructure");
-										using SqlCommand sqlCommand2 = new SqlCommand("SELECT Id, Title, FullUrl FROM AllWebs WHERE SiteId = @SiteId AND DeleteTransactionId = 0x ORDER BY FullUrl", sqlConnection2, transaction2);
-										sqlCommand2.CommandTimeout = SqlCommandTimeout;
-										sqlCommand2.Parameters.Add("@SiteId", SqlDbType.UniqueIdentifier).Value = sqlDataReader.GetGuid(ordinal);
-										using SqlDataReader sqlDataReader2 = ExecuteCommand(sqlCommand2);
-										int ordinal6 = sqlDataReader2.GetOrdinal("Id");
-										int ordinal7 = sqlDataReader2.GetOrdinal("Title");
-										int ordinal8 = sqlDataReader2.GetOrdinal("FullUrl");
-										while (sqlDataReader2.Read())
+										contentDBConnection.Open();
+										using TransactionWithLog contentDBTransaction = TransactionWithLog.InitTransaction(contentDBConnection, IsolationLevel.ReadCommitted, "GetWebStructure");
+										using SqlCommand websCommand = new SqlCommand("SELECT Id, Title, FullUrl FROM AllWebs WHERE SiteId = @SiteId AND DeleteTransactionId = 0x ORDER BY FullUrl", contentDBConnection, contentDBTransaction);
+										websCommand.CommandTimeout = SqlCommandTimeout;
+										websCommand.Parameters.Add("@SiteId", SqlDbType.UniqueIdentifier).Value = sqlDataReader.GetGuid(idOrdinal);
+										using SqlDataReader websReader = ExecuteCommand(websCommand);
+										int webIdOrdinal = websReader.GetOrdinal("Id");
+										int titleOrdinal = websReader.GetOrdinal("Title");
+										int fullUrlOrdinal = websReader.GetOrdinal("FullUrl");
+										while (websReader.Read())
 										{
 											// Webs with a NULL id, title or URL are neither
 											// written nor counted.
-											if (!sqlDataReader2.IsDBNull(ordinal6) && !sqlDataReader2.IsDBNull(ordinal7) && !sqlDataReader2.IsDBNull(ordinal8))
+											if (!websReader.IsDBNull(webIdOrdinal) && !websReader.IsDBNull(titleOrdinal) && !websReader.IsDBNull(fullUrlOrdinal))
 											{
 												// Host-named webs are built from the site's scheme
 												// and authority. Other webs are built from the web
 												// application URL. Trailing slashes are trimmed in
 												// both cases.
-												string text3 = (boolean ? (uri.Scheme + "://" + uri.Authority + "/" + sqlDataReader2.GetString(ordinal8)).TrimEnd('/') : (text + sqlDataReader2.GetString(ordinal8)).TrimEnd('/'));
+												string webUrl = (hostHeaderIsSiteName ? (siteUri.Scheme + "://" + siteUri.Authority + "/" + websReader.GetString(fullUrlOrdinal)).TrimEnd('/') : (webAppUrl + websReader.GetString(fullUrlOrdinal)).TrimEnd('/'));
 												if (displayOnly)
 												{
-													Console.Out.WriteLine("    Web: {0}, [{1}]", sqlDataReader2.GetString(ordinal7), text3);
+													Console.Out.WriteLine("    Web: {0}, [{1}]", websReader.GetString(titleOrdinal), webUrl);
 												}
 												else
 												{
-													WriteStructureEntry(bw, 2u, sqlDataReader2.GetGuid(ordinal6), sqlDataReader2.GetString(ordinal7), text3);
+													WriteStructureEntry(bw, 2u, websReader.GetGuid(webIdOrdinal), websReader.GetString(titleOrdinal), webUrl);
 												}
 												processedWebs++;
 											}
@@ -737,20 +735,20 @@ namespace SOLVEREN
 										{
 											Console.Out.WriteLine("    ERROR (Exception: " + ex.Message + ")");
 										}
-										Logger.LogError(REPORT_ERROR_CODE.DIRECT_SQL_ACCESS, "Unable to get Web Structure for Site: " + text2, ex);
+										Logger.LogError(REPORT_ERROR_CODE.DIRECT_SQL_ACCESS, "Unable to get Web Structure for Site: " + siteUrl, ex);
 									}
 								}
 							}
 						}
 					}
 				}
-				catch (SqlException ex2)
+				catch (SqlException ex)
 				{
 					if (displayOnly)
 					{
-						Console.Out.WriteLine("    ERROR (Exception: " + ex2.Message + ")");
+						Console.Out.WriteLine("    ERROR (Exception: " + ex.Message + ")");
 					}
-					Logger.LogError(REPORT_ERROR_CODE.DIRECT_SQL_ACCESS, "Unable to get Web Structure", ex2);
+					Logger.LogError(REPORT_ERROR_CODE.DIRECT_SQL_ACCESS, "Unable to get Web Structure", ex);
 				}
 			}
 			return memoryStream;
@@ -780,10 +778,10 @@ namespace SOLVEREN
 		private static void ParseURL(string url, out string dirName, out string leafName)
 		{
 			Uri uri = new Uri(url.TrimEnd('/'));
-			int num = uri.AbsolutePath.LastIndexOf('/');
-			leafName = ((num >= 0) ? uri.AbsolutePath.Substring(num + 1) : uri.AbsolutePath);
+			int lastSlash = uri.AbsolutePath.LastIndexOf('/');
+			leafName = ((lastSlash >= 0) ? uri.AbsolutePath.Substring(lastSlash + 1) : uri.AbsolutePath);
 			leafName = SPHttpUtility.UrlPathDecode(leafName, strict: false);
-			dirName = ((num >= 0) ? uri.AbsolutePath.Substring(0, num).TrimStart('/') : string.Empty);
+			dirName = ((lastSlash >= 0) ? uri.AbsolutePath.Substring(0, lastSlash).TrimStart('/') : string.Empty);
 			dirName = SPHttpUtility.UrlPathDecode(dirName, strict: false);
 		}
 
@@ -816,10 +814,10 @@ namespace SOLVEREN
 			{
 				throw new SHPAdminObjectsInaccessibleException("SharePoint object is null");
 			}
-			SPWebServiceCollection sPWebServiceCollection = new SPWebServiceCollection(SPFarm.Local);
-			foreach (SPWebService item in sPWebServiceCollection)
+			SPWebServiceCollection webServices = new SPWebServiceCollection(SPFarm.Local);
+			foreach (SPWebService webService in webServices)
 			{
-				SPWebApplicationCollection webApplications = item.WebApplications;
+				SPWebApplicationCollection webApplications = webService.WebApplications;
 				webAppsCnt += webApplications.Count;
 			}
 			using SqlConnection sqlConnection = new SqlConnection(ShpDBStringManager.GetConfigDBConnectionString());
@@ -864,25 +862,25 @@ namespace SOLVEREN
 		/// </summary>
 		private static string GetValidSetupPath(string setupPath, byte setupPathVersion)
 		{
-			string text = SPUtility.GetVersionedGenericSetupPath(setupPath, GetSetupPathNumberFromVersion(setupPathVersion));
-			if (File.Exists(text))
+			string path = SPUtility.GetVersionedGenericSetupPath(setupPath, GetSetupPathNumberFromVersion(setupPathVersion));
+			if (File.Exists(path))
 			{
-				return text;
+				return path;
 			}
-			text = SPUtility.GetVersionedGenericSetupPath(setupPath, 14);
-			if (File.Exists(text))
+			path = SPUtility.GetVersionedGenericSetupPath(setupPath, 14);
+			if (File.Exists(path))
 			{
-				return text;
+				return path;
 			}
-			text = SPUtility.GetVersionedGenericSetupPath(setupPath, 12);
-			if (File.Exists(text))
+			path = SPUtility.GetVersionedGenericSetupPath(setupPath, 12);
+			if (File.Exists(path))
 			{
-				return text;
+				return path;
 			}
-			text = SPUtility.GetVersionedGenericSetupPath(setupPath, 60);
-			if (File.Exists(text))
+			path = SPUtility.GetVersionedGenericSetupPath(setupPath, 60);
+			if (File.Exists(path))
 			{
-				return text;
+				return path;
 			}
 			return string.Empty;
 		}
