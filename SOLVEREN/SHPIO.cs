@@ -664,7 +664,7 @@ namespace SOLVEREN {
 
                     byte[] result = reply.Serialize();
                     uint attSize = 0;
-                    var code = Interop.Request(0x01004200u, 0x3003Eu,
+                    var code = Interop.Request(PLUGIN_ID.ESHAREPOINT, CCI.SHAREPOINT_STRUCTURE_REPORT,
                         result, (uint)result.Length, null, 0, out attSize);
                     CommUtil.HandleNODPROTResult(code);
                 }
@@ -700,7 +700,7 @@ namespace SOLVEREN {
 
                     byte[] result = reply.Serialize();
                     uint attSize = 0;
-                    var code = Interop.Request(0x01004200u, 0x3003Eu,
+                    var code = Interop.Request(PLUGIN_ID.ESHAREPOINT, CCI.SHAREPOINT_STRUCTURE_REPORT,
                         result, (uint)result.Length, null, 0, out attSize);
                     CommUtil.HandleNODPROTResult(code);
                 }
@@ -885,7 +885,7 @@ namespace SOLVEREN {
             // produces.
             var AVE_CONFIG_SIZE = (uint)Marshal.SizeOf(AVEConfig);
             uint attSize = 0;
-            var code = Interop.Request(0x01004200u, 0x30037u, AVEConfig.ToBytes(), AVE_CONFIG_SIZE, null, 0, out attSize);
+            var code = Interop.Request(PLUGIN_ID.ESHAREPOINT, CCI.SHAREPOINT_AVE_SETTINGS_CALLBACK, AVEConfig.ToBytes(), AVE_CONFIG_SIZE, null, 0, out attSize);
 
             CommUtil.HandleNODPROTResult(code);
         }
@@ -982,7 +982,7 @@ namespace SOLVEREN {
                 uint attSize = 0;
 
                 // The struct goes to the service only when the results are not printed.
-                var code = Interop.Request(0x01004200u, 0x30044u, UserCount.ToBytes(),
+                var code = Interop.Request(PLUGIN_ID.ESHAREPOINT, CCI.SHAREPOINT_USER_COUNT_REPORT, UserCount.ToBytes(),
                     (uint)Marshal.SizeOf(UserCount), null, 0, out attSize);
                 CommUtil.HandleNODPROTResult(code);
             }
@@ -1039,7 +1039,7 @@ namespace SOLVEREN {
                     throw new SHPAdminObjectsInaccessibleException("AntivirusSettings object is null");
                 }
 
-                using (Microsoft.Win32.RegistryKey avExtKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\SOLVEREN\\SOLVEREN Security\\CurrentVersion\\Plugins\\01004200\\settings\\AVExt"))
+                using (Microsoft.Win32.RegistryKey avExtKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(SHP.PLUGIN_ESHAREPOINT_REG_KEY))
                 {
                     if (avExtKey == null)
                     {
@@ -1854,7 +1854,7 @@ namespace SOLVEREN {
                 // lastErrCode is sent as a 4-byte uint, so the reply to a command arrives with the
                 // following request.
                 byte[] replyBuf = BitConverter.GetBytes((uint)lastErrCode);
-                var code = Interop.Request(0x01004200u, 0x3003Du, replyBuf, (uint)replyBuf.Length, responseBuffer, (uint)responseBuffer.Length, out responseLength);
+                var code = Interop.Request(PLUGIN_ID.ESHAREPOINT, CCI.SHAREPOINT_SHPIO_COMMAND_REQUEST, replyBuf, (uint)replyBuf.Length, responseBuffer, (uint)responseBuffer.Length, out responseLength);
 
                 CommUtil.HandleNODPROTResult(code);
 

@@ -66,7 +66,7 @@ namespace SOLVEREN
                             // Files are counted only in the first 5 webs, because FileCount can be
                             // slow on large trees. If more webs exist, the partial file sum is
                             // discarded below.
-                            if (websToScanCount <= 5)
+                            if (websToScanCount <= MAX_WEBS_FOR_FILE_COUNT)
                             {
                                 totalFilesToScan += WebUtil.FileCount(web);
                             }
@@ -127,7 +127,7 @@ namespace SOLVEREN
             // With more than 5 webs the file total is incomplete, so progress switches to counting
             // webs. filesToScanCount then stays 0, and the file-based progress formula must not be
             // used.
-            if (websToScanCount > 5)
+            if (websToScanCount > MAX_WEBS_FOR_FILE_COUNT)
             {
                 countingWebsOnly = true;
             }
@@ -218,7 +218,7 @@ namespace SOLVEREN
                             {
                                 // Web-based progress runs from 5 to 100 percent. The first 5
                                 // percent covers the estimation phase.
-                                ReportScanProgress((int)((_proccessedWebsCount * 95) / websToScanCount) + 5);
+                                ReportScanProgress((int)((_proccessedWebsCount * 95) / websToScanCount) + ESTIMATION_PROGRESS_MAX_PERCENT);
                             }
                         }
                     }
@@ -277,7 +277,7 @@ namespace SOLVEREN
                     // This reports progress by web when the file total was not counted. With 95 as
                     // the span and 5 as the offset, 3 of 12 webs done gives 3*95/12+5 = 28
                     // percent.
-                    ReportScanProgress((int)((_proccessedWebsCount * 95) / websToScanCount) + 5);
+                    ReportScanProgress((int)((_proccessedWebsCount * 95) / websToScanCount) + ESTIMATION_PROGRESS_MAX_PERCENT);
                 }
 
                 // actually just "idleness" but since we just monitor state here...
@@ -331,7 +331,7 @@ namespace SOLVEREN
 
             // This marks the end of the target estimation phase. Both scan paths scale their own
             // progress from 5 to 100 percent.
-            ReportScanProgress(5);
+            ReportScanProgress(ESTIMATION_PROGRESS_MAX_PERCENT);
 
             // Any positive ParallelDownloads value selects the threaded pipeline. Zero or below
             // scans sequentially on this thread.
@@ -449,7 +449,7 @@ namespace SOLVEREN
                 {
                     // filesToScanCount is nonzero here only because countingWebsOnly being false
                     // means it was set during pruning.
-                    ReportScanProgress((int)((_proccessedFileCount * 95) / filesToScanCount) + 5);
+                    ReportScanProgress((int)((_proccessedFileCount * 95) / filesToScanCount) + ESTIMATION_PROGRESS_MAX_PERCENT);
                 }
             }
         }
@@ -948,7 +948,7 @@ namespace SOLVEREN
             {
                 // Flag 1 marks an old version and 0 the current file, which the engine uses to
                 // tell them apart.
-                fileFlags = 1;
+                fileFlags = (uint)FILE_FLAG.OLDVERSION;
 
                 createDate = version.Created;
                 size = version.Size;
@@ -1045,8 +1045,8 @@ namespace SOLVEREN
                 byte[] resultBuffer = new byte[2048];
 
                 result = Interop.Request(
-                    16794112u,
-                    196664u,
+                    PLUGIN_ID.ESHAREPOINT,
+                    CCI.SHAREPOINT_ONDEMAND_SCAN_FILE,
                     buffer,
                     (uint)buffer.Length,
                     resultBuffer,
@@ -1076,8 +1076,8 @@ namespace SOLVEREN
                         resultSize = 0;
 
                         result = Interop.Request(
-                            16794112u,
-                            196660u,
+                            PLUGIN_ID.ESHAREPOINT,
+                            CCI.SHAREPOINT_GET_SCAN_BUFFER,
                             resBufferId,
                             (uint)resBufferId.Length,
                             resultBuffer,

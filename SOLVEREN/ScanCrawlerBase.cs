@@ -546,8 +546,7 @@ namespace SOLVEREN
             string path = null;
             try
             {
-                const string eorKey = @"SOFTWARE\SOLVEREN\SOLVEREN Security\CurrentVersion\Plugins\01004200\settings\AVExt";
-                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(eorKey))
+                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(SHP.PLUGIN_ESHAREPOINT_REG_KEY))
                 {
                     if (key != null)
                     {

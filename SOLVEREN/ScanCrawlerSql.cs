@@ -146,7 +146,7 @@ namespace SOLVEREN
                 {
                     // Files map onto 5–100%: 40 of 200 files gives 40*95/200 + 5 = 24%, and the
                     // 95L keeps the product in long arithmetic.
-                    ReportScanProgress((int)(_proccessedFileCount * 95L / filesToScanCount) + 5);
+                    ReportScanProgress((int)(_proccessedFileCount * 95L / filesToScanCount) + ESTIMATION_PROGRESS_MAX_PERCENT);
                 }
                 Thread.Sleep(500);
             }
@@ -195,7 +195,7 @@ namespace SOLVEREN
             List<string> targetsPruned = ScanTargetWebsCommon(targets, crawlOnly);
 
             // Marks the end of the 0–5% estimation band before the workers start.
-            ReportScanProgress(5);
+            ReportScanProgress(ESTIMATION_PROGRESS_MAX_PERCENT);
             ScanPrunedTargetWebs(targetsPruned);
         }
 
@@ -299,7 +299,7 @@ namespace SOLVEREN
 
                 if (reportProgress)
                 {
-                    ReportScanProgress((int)(_proccessedFileCount * 95L / filesToScanCount) + 5);
+                    ReportScanProgress((int)(_proccessedFileCount * 95L / filesToScanCount) + ESTIMATION_PROGRESS_MAX_PERCENT);
                 }
             }
         }
