@@ -63,25 +63,24 @@ namespace SOLVEREN
             }
         }
 
-        // Codes are taken as long, so that callers may pass SBC codes as they are or cast to int.
-        public void AddAttributeDword(long attrId, uint attrValue)
+        public void AddAttributeDword(uint attrId, uint attrValue)
         {
-            SetAttribute((uint)attrId, BitConverter.GetBytes(attrValue));
+            SetAttribute(attrId, BitConverter.GetBytes(attrValue));
         }
 
-        public void AddAttributeQword(long attrId, ulong attrValue)
+        public void AddAttributeQword(uint attrId, ulong attrValue)
         {
-            SetAttribute((uint)attrId, BitConverter.GetBytes(attrValue));
+            SetAttribute(attrId, BitConverter.GetBytes(attrValue));
         }
 
-        public void AddAttributeWideString(long attrId, string attrValue)
+        public void AddAttributeWideString(uint attrId, string attrValue)
         {
-            SetAttribute((uint)attrId, Encoding.Unicode.GetBytes(attrValue + "\0"));
+            SetAttribute(attrId, Encoding.Unicode.GetBytes(attrValue + "\0"));
         }
 
-        public void AddAttributeBinary(long attrId, byte[] attrValue)
+        public void AddAttributeBinary(uint attrId, byte[] attrValue)
         {
-            SetAttribute((uint)attrId, (byte[])attrValue.Clone());
+            SetAttribute(attrId, (byte[])attrValue.Clone());
         }
 
         public void AddAllAttributesFrom(RawPacket other)
@@ -92,23 +91,23 @@ namespace SOLVEREN
             }
         }
 
-        public void RemoveAttribute(long attrId)
+        public void RemoveAttribute(uint attrId)
         {
-            attributes.RemoveAll(attr => attr.Key == (uint)attrId);
+            attributes.RemoveAll(attr => attr.Key == attrId);
         }
 
         /// <summary>
         /// Null when absent; a DWORD comes back as a boxed UInt32, a LONGLONG as UInt64, a string
         /// as string and any other type as byte[].
         /// </summary>
-        public object GetAttribute(long attrId)
+        public object GetAttribute(uint attrId)
         {
-            byte[] value = FindValue((uint)attrId);
+            byte[] value = FindValue(attrId);
             if (value == null)
             {
                 return null;
             }
-            switch (SBCode.GetCodeType((uint)attrId))
+            switch (SBCode.GetCodeType(attrId))
             {
                 case SBT.DWORD:
                     return BitConverter.ToUInt32(value, 0);
@@ -122,20 +121,20 @@ namespace SOLVEREN
             }
         }
 
-        public uint GetAttributeDword(long attrId)
+        public uint GetAttributeDword(uint attrId)
         {
             object value = GetAttribute(attrId);
             return value == null ? 0 : (uint)value;
         }
 
-        public string GetAttributeWideString(long attrId)
+        public string GetAttributeWideString(uint attrId)
         {
             return GetAttribute(attrId) as string;
         }
 
-        public byte[] GetAttributeBinary(long attrId)
+        public byte[] GetAttributeBinary(uint attrId)
         {
-            return FindValue((uint)attrId);
+            return FindValue(attrId);
         }
 
         private byte[] FindValue(uint code)

@@ -466,7 +466,7 @@ namespace SOLVEREN {
                             {
                                 if (displayOnly)
                                 {
-                                    logStringOutput += String.Format("    UNAUTHORIZED") + Environment.NewLine;
+                                    logStringOutput += "    UNAUTHORIZED" + Environment.NewLine;
                                 }
                                 if (!String.IsNullOrEmpty(thisUrl))
                                 {
@@ -481,7 +481,7 @@ namespace SOLVEREN {
                             {
                                 if (displayOnly)
                                 {
-                                    logStringOutput += String.Format("    ERROR (DirectoryNotFoundException)") + Environment.NewLine;
+                                    logStringOutput += "    ERROR (DirectoryNotFoundException)" + Environment.NewLine;
                                 }
                                 if (!String.IsNullOrEmpty(thisUrl))
                                 {
@@ -883,9 +883,8 @@ namespace SOLVEREN {
             }
             // The size sent is the marshalled struct size, and it must match what ToBytes
             // produces.
-            var AVE_CONFIG_SIZE = (uint)Marshal.SizeOf(AVEConfig);
             uint attSize = 0;
-            var code = Interop.Request(PLUGIN_ID.ESHAREPOINT, CCI.SHAREPOINT_AVE_SETTINGS_CALLBACK, AVEConfig.ToBytes(), AVE_CONFIG_SIZE, null, 0, out attSize);
+            var code = Interop.Request(PLUGIN_ID.ESHAREPOINT, CCI.SHAREPOINT_AVE_SETTINGS_CALLBACK, AVEConfig.ToBytes(), (uint)Marshal.SizeOf(AVEConfig), null, 0, out attSize);
 
             CommUtil.HandleNODPROTResult(code);
         }

@@ -218,7 +218,7 @@ namespace SOLVEREN
                             {
                                 // Web-based progress runs from 5 to 100 percent. The first 5
                                 // percent covers the estimation phase.
-                                ReportScanProgress((int)((_proccessedWebsCount * 95) / websToScanCount) + ESTIMATION_PROGRESS_MAX_PERCENT);
+                                ReportScanProgress(_proccessedWebsCount * 95 / websToScanCount + ESTIMATION_PROGRESS_MAX_PERCENT);
                             }
                         }
                     }
@@ -277,7 +277,7 @@ namespace SOLVEREN
                     // This reports progress by web when the file total was not counted. With 95 as
                     // the span and 5 as the offset, 3 of 12 webs done gives 3*95/12+5 = 28
                     // percent.
-                    ReportScanProgress((int)((_proccessedWebsCount * 95) / websToScanCount) + ESTIMATION_PROGRESS_MAX_PERCENT);
+                    ReportScanProgress(_proccessedWebsCount * 95 / websToScanCount + ESTIMATION_PROGRESS_MAX_PERCENT);
                 }
 
                 // actually just "idleness" but since we just monitor state here...
@@ -449,7 +449,7 @@ namespace SOLVEREN
                 {
                     // filesToScanCount is nonzero here only because countingWebsOnly being false
                     // means it was set during pruning.
-                    ReportScanProgress((int)((_proccessedFileCount * 95) / filesToScanCount) + ESTIMATION_PROGRESS_MAX_PERCENT);
+                    ReportScanProgress(_proccessedFileCount * 95 / filesToScanCount + ESTIMATION_PROGRESS_MAX_PERCENT);
                 }
             }
         }
@@ -700,18 +700,12 @@ namespace SOLVEREN
         }
 
 
-        private void SaveCleanedFileFromSharedMem(ScanData scanData, RawPacket scanResultsPacket, SPFile file)
+        private void SaveCleanedFileFromSharedMem(ScanData scanData, SPFile file)
         {
             CSharedTempStream shMemStream = scanData.GetSharedMemStream();
 
             if (shMemStream != null)
             {
-                // The data size attribute is read but its value is not used here.
-                object shMemDataSize = scanResultsPacket.GetAttribute(SBC.STREAM_SHMEM_DATA_SIZE);
-                if (shMemDataSize != null)
-                {
-                    UInt32 shMemData = Convert.ToUInt32(shMemDataSize);
-                }
                 shMemStream.Update(scanData.ShMemFileName);
 
                 using (Stream stream = new MemoryStream())
@@ -853,7 +847,7 @@ namespace SOLVEREN
                             {
                                 if (_bUseShareMemStream)
                                 {
-                                    SaveCleanedFileFromSharedMem(scanData, scanResultsPacket, file);
+                                    SaveCleanedFileFromSharedMem(scanData, file);
                                 }
                                 else
                                 {
@@ -995,7 +989,7 @@ namespace SOLVEREN
         }
 
 
-        private unsafe RawPacket SendForScan(RawPacket inRawPacket, SPFile file, SPFileVersion version, ScanData scData, SPWeb web)
+        private RawPacket SendForScan(RawPacket inRawPacket, SPFile file, SPFileVersion version, ScanData scData, SPWeb web)
         {
             scanTime.Start();
             if (inRawPacket == null)
@@ -1071,19 +1065,16 @@ namespace SOLVEREN
                     byte[] resBufferId = BitConverter.GetBytes(outRawPacket.GetAttributeDword(SBC.RESULT_BUFFER_ID));
                     resultBuffer = new byte[outRawPacket.GetAttributeDword(SBC.RESULT_BUFFER_SIZE)];
 
-                    fixed (byte* pBuffer = resultBuffer)
-                    {
-                        resultSize = 0;
+                    resultSize = 0;
 
-                        result = Interop.Request(
-                            PLUGIN_ID.ESHAREPOINT,
-                            CCI.SHAREPOINT_GET_SCAN_BUFFER,
-                            resBufferId,
-                            (uint)resBufferId.Length,
-                            resultBuffer,
-                            (uint)resultBuffer.Length,
-                            out resultSize);
-                    }
+                    result = Interop.Request(
+                        PLUGIN_ID.ESHAREPOINT,
+                        CCI.SHAREPOINT_GET_SCAN_BUFFER,
+                        resBufferId,
+                        (uint)resBufferId.Length,
+                        resultBuffer,
+                        (uint)resultBuffer.Length,
+                        out resultSize);
 
                     CommUtil.HandleNODPROTResult(result);
                     outRawPacket.ParseBuffer(resultBuffer, 0, (int)resultSize);

@@ -480,7 +480,7 @@ namespace SOLVEREN
         /// </summary>
         protected void HandleReceivedCommand(RawPacket outRawPacket)
         {
-            object command = outRawPacket.GetAttribute((int)SBC.ONDEMAND_COMMAND);
+            object command = outRawPacket.GetAttribute(SBC.ONDEMAND_COMMAND);
             if (command != null)
             {
                 switch ((ONDEMAND_COMMAND_CODE)Convert.ToInt32(command))

@@ -295,7 +295,7 @@ namespace SOLVEREN
                 // Counted even when the scan failed or was skipped, so progress can reach its end;
                 // the size added comes from the record, not from bytes actually read.
                 Interlocked.Increment(ref _proccessedFileCount);
-                Interlocked.Add(ref _processedBytes, (long)file.size);
+                Interlocked.Add(ref _processedBytes, file.size);
 
                 if (reportProgress)
                 {
@@ -369,7 +369,7 @@ namespace SOLVEREN
                 ResultAction result;
                 RawPacket precheckInRawPacket = new RawPacket();
                 AddFileMetadataToRawPacket(precheckInRawPacket, file, version);
-                precheckInRawPacket.AddAttributeDword((int)SBC.IS_RULE_PRECHECK, 1);
+                precheckInRawPacket.AddAttributeDword(SBC.IS_RULE_PRECHECK, 1);
                 RawPacket precheckOutRawPacket = SendForRulesPrecheck(precheckInRawPacket);
 
                 // Without content, a CLEAN verdict on the current file cannot be carried out:
@@ -387,15 +387,15 @@ namespace SOLVEREN
 
                 RawPacket inRawPacket = precheckInRawPacket; // make sure main packet is the one with state received in precheck packet too
 
-                inRawPacket.RemoveAttribute((int)SBC.IS_RULE_PRECHECK);
-                inRawPacket.AddAttributeDword((int)SBC.PRECHECK_DONE, 1);
+                inRawPacket.RemoveAttribute(SBC.IS_RULE_PRECHECK);
+                inRawPacket.AddAttributeDword(SBC.PRECHECK_DONE, 1);
 
                 // check if InRawPacket already contains ruleState => from precheck result
-                byte[] ruleState = precheckOutRawPacket.GetAttributeBinary((int)SBC.RULES_STATE);
+                byte[] ruleState = precheckOutRawPacket.GetAttributeBinary(SBC.RULES_STATE);
                 if (ruleState != null && ruleState.Length > 0)
                 {
                     // copy ruleState to inRawPacket
-                    inRawPacket.AddAttributeBinary((int)SBC.RULES_STATE, ruleState);
+                    inRawPacket.AddAttributeBinary(SBC.RULES_STATE, ruleState);
                 }
 
                 long tmpStart = Stopwatch.GetTimestamp();
@@ -415,25 +415,25 @@ namespace SOLVEREN
                     long tmpLoadTime = Stopwatch.GetTimestamp() - tmpStart;
                     // The time is measured in Stopwatch ticks, not milliseconds, and the value
                     // sent is at least 1, so a zero reading is never reported.
-                    inRawPacket.AddAttributeQword((UInt32)SBC.FILE_DOWNLOAD_TIME, (tmpLoadTime > 0) ? (UInt64)tmpLoadTime : 1);
+                    inRawPacket.AddAttributeQword(SBC.FILE_DOWNLOAD_TIME, (tmpLoadTime > 0) ? (UInt64)tmpLoadTime : 1);
 
                     // send this to service
-                    inRawPacket.AddAttributeDword((int)SBC.STREAM_SHMEM_SIZE, scanData.ShMemSize);
-                    inRawPacket.AddAttributeDword((int)SBC.STREAM_SHMEM_DATA_SIZE, scanData.ShMemDataSize);
+                    inRawPacket.AddAttributeDword(SBC.STREAM_SHMEM_SIZE, scanData.ShMemSize);
+                    inRawPacket.AddAttributeDword(SBC.STREAM_SHMEM_DATA_SIZE, scanData.ShMemDataSize);
 
                     // A backing file name is sent only when the stream has one.
                     if (scanData.ShMemFileName != null && scanData.ShMemFileName.Length > 0)
                     {
-                        inRawPacket.AddAttributeWideString((UInt32)SBC.STREAM_FILE_NAME, scanData.ShMemFileName);
+                        inRawPacket.AddAttributeWideString(SBC.STREAM_FILE_NAME, scanData.ShMemFileName);
                     }
 
-                    inRawPacket.AddAttributeWideString((UInt32)SBC.STREAM_SHMEM_NAME, scanData.ShMemName);
+                    inRawPacket.AddAttributeWideString(SBC.STREAM_SHMEM_NAME, scanData.ShMemName);
 
                     // add rulecheck time to transfer this statistical information to the service
-                    object rulecheckTime = precheckOutRawPacket.GetAttribute((int)SBC.FILE_RULECHECK_TIME);
+                    object rulecheckTime = precheckOutRawPacket.GetAttribute(SBC.FILE_RULECHECK_TIME);
                     if (rulecheckTime != null)
                     {
-                        inRawPacket.AddAttributeQword((int)SBC.FILE_RULECHECK_TIME, Convert.ToUInt64(rulecheckTime));
+                        inRawPacket.AddAttributeQword(SBC.FILE_RULECHECK_TIME, Convert.ToUInt64(rulecheckTime));
                     }
 
                     RawPacket outRawPacket = SendForScan(inRawPacket);
@@ -517,9 +517,7 @@ namespace SOLVEREN
             // update the target file by restoring the last clean file version
             try
             {
-                var identifier = oldVersion.uiVersion;
-
-                file.GetSPFile().Versions.RestoreByID(identifier);
+                file.GetSPFile().Versions.RestoreByID(oldVersion.uiVersion);
 
                 file.GetSPFile().CheckIn(String.Format(commentOnReplaceTemplate, oldVersion.VersionLabel(), file.VersionLabel()));
                 result = ResultAction.CLEANED;
@@ -564,7 +562,7 @@ namespace SOLVEREN
         {
             ResultAction result = ResultAction.NONE;
 
-            object resultAction = scanResultsPacket.GetAttribute((int)SBC.RESULT_ACTION);
+            object resultAction = scanResultsPacket.GetAttribute(SBC.RESULT_ACTION);
             if (resultAction == null)
             {
                 // Without RESULT_ACTION there is no verdict; ScanFileVersion catches this
@@ -588,18 +586,18 @@ namespace SOLVEREN
                 if (action != SHAREPOINT_SCAN_ACTION.LEAVE)
                 {
                     RawPacket extraInfo = null;
-                    object detectionType = scanResultsPacket.GetAttribute((int)SBC.RESULT_DETECTION_TYPE);
+                    object detectionType = scanResultsPacket.GetAttribute(SBC.RESULT_DETECTION_TYPE);
                     // The detection type is attached to error reports only when it is present as a
                     // UInt32.
                     if (detectionType is UInt32)
                     {
                         extraInfo = new RawPacket();
-                        extraInfo.AddAttributeDword((int)SBC.RESULT_DETECTION_TYPE, (UInt32)detectionType);
+                        extraInfo.AddAttributeDword(SBC.RESULT_DETECTION_TYPE, (UInt32)detectionType);
                     }
 
                     string fileDesc = GetCompleteFileName(file, version);
-                    LogDbg(string.Format("VIRUS: '{0}' in file '{1}'\n\tMsg: '{2}', action: {3}", scanResultsPacket.GetAttributeWideString((int)SBC.RESULT_VIRUSNAME),
-                                                                                                  fileDesc, scanResultsPacket.GetAttributeWideString((int)SBC.RESULT_VIRUSLOG), action));
+                    LogDbg(string.Format("VIRUS: '{0}' in file '{1}'\n\tMsg: '{2}', action: {3}", scanResultsPacket.GetAttributeWideString(SBC.RESULT_VIRUSNAME),
+                                                                                                  fileDesc, scanResultsPacket.GetAttributeWideString(SBC.RESULT_VIRUSLOG), action));
 
                     if (version != null)
                     {
@@ -737,8 +735,8 @@ namespace SOLVEREN
         /// </summary>
         void AddFileMetadataToRawPacket(RawPacket inRawPacket, FileMetadataSql file, FileVersionMetadataSql version = null)
         {
-            inRawPacket.AddAttributeWideString((UInt32)SBC.FILE_DISPLAYNAME, file.path + "/" + file.name);
-            inRawPacket.AddAttributeWideString((UInt32)SBC.FILE_NAME_ONLY, file.name);
+            inRawPacket.AddAttributeWideString(SBC.FILE_DISPLAYNAME, file.path + "/" + file.name);
+            inRawPacket.AddAttributeWideString(SBC.FILE_NAME_ONLY, file.name);
 
             UInt32 fileFlags = 0;
 
@@ -763,11 +761,11 @@ namespace SOLVEREN
                 lastEditUser = file.modifiedBy;
             }
 
-            inRawPacket.AddAttributeQword((UInt32)SBC.FILE_SIZE, (UInt64)fileSize);
-            inRawPacket.AddAttributeQword((UInt32)SBC.FILE_TIME_MODIFIED, (UInt64)fileTime.ToFileTimeUtc());
-            inRawPacket.AddAttributeDword((UInt32)SBC.FILE_FLAGS, fileFlags);
-            inRawPacket.AddAttributeWideString((UInt32)SBC.FILE_VERSION, fileVersion);
-            inRawPacket.AddAttributeWideString((UInt32)SBC.FILE_MODIFIED_BY_USER_LOGIN, StripSPLoginPrefix(lastEditUser));
+            inRawPacket.AddAttributeQword(SBC.FILE_SIZE, (UInt64)fileSize);
+            inRawPacket.AddAttributeQword(SBC.FILE_TIME_MODIFIED, (UInt64)fileTime.ToFileTimeUtc());
+            inRawPacket.AddAttributeDword(SBC.FILE_FLAGS, fileFlags);
+            inRawPacket.AddAttributeWideString(SBC.FILE_VERSION, fileVersion);
+            inRawPacket.AddAttributeWideString(SBC.FILE_MODIFIED_BY_USER_LOGIN, StripSPLoginPrefix(lastEditUser));
         }
 
         /// <summary>
@@ -795,10 +793,10 @@ namespace SOLVEREN
                 RawPacket retRawPacket = new RawPacket(inBuffer, 0, (Int32)bytesWritten);
 
                 // check if extra data are attached
-                if (retRawPacket.GetAttribute((int)SBC.RESULT_BUFFER_ID) != null)
+                if (retRawPacket.GetAttribute(SBC.RESULT_BUFFER_ID) != null)
                 {
-                    byte[] resultBufferId = BitConverter.GetBytes(retRawPacket.GetAttributeDword((int)SBC.RESULT_BUFFER_ID));
-                    inBuffer = new byte[retRawPacket.GetAttributeDword((int)SBC.RESULT_BUFFER_SIZE)];
+                    byte[] resultBufferId = BitConverter.GetBytes(retRawPacket.GetAttributeDword(SBC.RESULT_BUFFER_ID));
+                    inBuffer = new byte[retRawPacket.GetAttributeDword(SBC.RESULT_BUFFER_SIZE)];
                     bytesWritten = 0;
                     CommUtil.HandleNODPROTResult(
                         Interop.Request(PLUGIN_ID.ESHAREPOINT, CCI.SHAREPOINT_GET_SCAN_BUFFER,

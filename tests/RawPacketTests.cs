@@ -13,11 +13,11 @@ namespace SOLVEREN.Tests
         {
             RawPacket packet = new RawPacket();
             packet.AddAttributeDword(SBC.RESULT_ACTION, 8);
-            packet.AddAttributeQword((int)SBC.FILE_SIZE, 1UL << 40);
+            packet.AddAttributeQword(SBC.FILE_SIZE, 1UL << 40);
             packet.AddAttributeWideString(attrId: SBC.FILE_NAME_ONLY, attrValue: "ä.txt");
             packet.AddAttributeBinary(SBC.RULES_STATE, new byte[] { 1, 2, 3 });
             packet.AddAttributeDword(SBC.RESULT_ACTION, 1);
-            packet.RemoveAttribute((int)SBC.RULES_STATE);
+            packet.RemoveAttribute(SBC.RULES_STATE);
 
             byte[] wire = packet.Serialize();
             // code, byte count, value: the DWORD, the QWORD, then the string with its NUL.
@@ -28,7 +28,7 @@ namespace SOLVEREN.Tests
             RawPacket parsed = new RawPacket(wire, 0, wire.Length);
             Assert.Equal(1u, parsed.GetAttribute(SBC.RESULT_ACTION));
             Assert.Equal(1UL << 40, parsed.GetAttribute(SBC.FILE_SIZE));
-            Assert.Equal("ä.txt", parsed.GetAttributeWideString((int)SBC.FILE_NAME_ONLY));
+            Assert.Equal("ä.txt", parsed.GetAttributeWideString(SBC.FILE_NAME_ONLY));
             Assert.Null(parsed.GetAttribute(SBC.RULES_STATE));
             Assert.Null(parsed.GetAttributeBinary(SBC.RULES_STATE));
             Assert.Equal(0u, parsed.GetAttributeDword(SBC.ONDEMAND_COMMAND));
