@@ -85,10 +85,10 @@ namespace SOLVEREN
             {
                 if (0 < returned)
                 {
-                    var des = new RawPacket(outbuff, 0, (int)returned);
-                    object aCmd = des.GetAttribute(SBC.ONDEMAND_COMMAND);
-                    if (aCmd != null)
-                        return (ONDEMAND_COMMAND_CODE)Convert.ToInt32(aCmd);
+                    var reply = new RawPacket(outbuff, 0, (int)returned);
+                    object command = reply.GetAttribute(SBC.ONDEMAND_COMMAND);
+                    if (command != null)
+                        return (ONDEMAND_COMMAND_CODE)Convert.ToInt32(command);
                 }
             }
 

@@ -155,19 +155,19 @@ namespace SOLVEREN
 		{
 			// This is the default for every protection not listed below, including PageReadWrite,
 			// so such views get full access.
-			Win32FileMapAccess tmp = Win32FileMapAccess.FILE_MAP_ALL_ACCESS;
+			Win32FileMapAccess access = Win32FileMapAccess.FILE_MAP_ALL_ACCESS;
 			switch (protection)
 			{
 				case MemoryProtection.PageReadOnly:
-					tmp = Win32FileMapAccess.FILE_MAP_READ;
+					access = Win32FileMapAccess.FILE_MAP_READ;
 					break;
 				// A copy-on-write mapping takes only a copy-on-write view.
 				case MemoryProtection.PageWriteCopy:
-					tmp = Win32FileMapAccess.FILE_MAP_COPY;
+					access = Win32FileMapAccess.FILE_MAP_COPY;
 					break;
 			}
 
-			return tmp;
+			return access;
 		}
 
 		/// <summary>
@@ -178,15 +178,15 @@ namespace SOLVEREN
 		{
 			// The capacity matches the nSize passed to FormatMessage, so the system cannot write
 			// more characters than the buffer holds.
-			StringBuilder nm = new StringBuilder(1024);
+			StringBuilder message = new StringBuilder(1024);
 			// Language ID 0 lets the system choose the message language, and no insert arguments
 			// are passed.
-			FormatMessage(FORMAT_MESSAGE_FROM_SYSTEM, IntPtr.Zero, error, 0, nm, 1024, IntPtr.Zero);
+			FormatMessage(FORMAT_MESSAGE_FROM_SYSTEM, IntPtr.Zero, error, 0, message, 1024, IntPtr.Zero);
 
 			// FormatMessage's count is in ANSI bytes, which can outnumber the decoded characters,
 			// so the text is taken up to its terminator: an unknown code gives an empty string,
 			// and a found message keeps any trailing line break from the system text.
-			return nm.ToString();
+			return message.ToString();
 		}
 		#endregion
 	}

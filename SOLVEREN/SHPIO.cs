@@ -92,7 +92,7 @@ namespace SOLVEREN {
         /// Each url is written as UTF-16 chars followed by a NUL char, with no count in front. An
         /// empty list gives an empty array. Example: "ab" gives 6 bytes.
         /// </summary>
-        private static byte[] WriteUnauthorizedWebs(List<string> urls)
+        private static byte[] WriteUnauthorizedSites(List<string> urls)
         {
             using (MemoryStream memStream = new MemoryStream(1024))
             {
@@ -377,13 +377,13 @@ namespace SOLVEREN {
             int unauthorizedSitesLocal = unauthorizedSites;
             int unauthorizedWebsLocal = unauthorizedWebs;
 
-            using (Semaphore threadPool = new Semaphore((int)maxThreadCount, (int)maxThreadCount))
+            using (Semaphore threadSlots = new Semaphore((int)maxThreadCount, (int)maxThreadCount))
             {
                 foreach (SPSite site in sites)
                 {
                     // This blocks until a slot is free. It limits concurrent SharePoint site work
                     // to maxThreadCount, not the pool's own thread count.
-                    threadPool.WaitOne();
+                    threadSlots.WaitOne();
                     ThreadPool.QueueUserWorkItem((state) =>
                     {
                         // Each loop iteration captures its own site variable, so every work item
@@ -535,7 +535,7 @@ namespace SOLVEREN {
                         {
                             // Release happens in finally, so a failing site still frees its slot.
                             // Without it the main thread's drain loop would never complete.
-                            threadPool.Release();
+                            threadSlots.Release();
                         }
                         WriteDiag("ThreadPool.QueueUserWorkItem for " + thisUrl + " end");
                     });
@@ -546,7 +546,7 @@ namespace SOLVEREN {
                 // the work items themselves are never joined.
                 for (int i = 0; i < maxThreadCount; ++i)
                 {
-                    threadPool.WaitOne();
+                    threadSlots.WaitOne();
                 }
                 WriteDiag("all threads completed according to semaphore metric");
 
@@ -563,7 +563,7 @@ namespace SOLVEREN {
                     consumer.Join();
                     WriteDiag("consumer thread done");
                 }
-            } // end of using ThreadPool
+            } // end of using threadSlots
 
             // The copy back must stay after the drain loop and the join, otherwise the caller
             // could see partial counts.
@@ -655,7 +655,7 @@ namespace SOLVEREN {
 
                     // The packet carries both counts and raw data. The receiver reads these
                     // attribute ids, so changing them changes the protocol.
-                    reply.AddAttributeBinary(SBC.UNAUTHORIZED_SITES_DATA, WriteUnauthorizedWebs(unauthorizedSitesList));
+                    reply.AddAttributeBinary(SBC.UNAUTHORIZED_SITES_DATA, WriteUnauthorizedSites(unauthorizedSitesList));
                     reply.AddAttributeDword(SBC.PROCESSED_SITES, (uint)processedSites);
                     reply.AddAttributeDword(SBC.PROCESSED_WEBS, (uint)processedWebs);
                     reply.AddAttributeDword(SBC.UNATHORIZED_SITES, (uint)unauthorizedSites);
@@ -691,7 +691,7 @@ namespace SOLVEREN {
 
                     // The SQL path never detects access failures, so an empty list and zero counts
                     // are sent in the same packet shape.
-                    reply.AddAttributeBinary(SBC.UNAUTHORIZED_SITES_DATA, WriteUnauthorizedWebs(new List<string>()));
+                    reply.AddAttributeBinary(SBC.UNAUTHORIZED_SITES_DATA, WriteUnauthorizedSites(new List<string>()));
                     reply.AddAttributeDword(SBC.PROCESSED_SITES, nSites);
                     reply.AddAttributeDword(SBC.PROCESSED_WEBS, nWebs);
                     reply.AddAttributeDword(SBC.UNATHORIZED_SITES, 0);
@@ -1166,41 +1166,41 @@ namespace SOLVEREN {
 
         private static string[] DecompressPaths(string targets)
         {
-            string[] t = targets.Split('|');
+            string[] paths = targets.Split('|');
 
             string lastFullPath = null;
             string lastFullPathBase = null;
 
-            for (int i = 0; i < t.Length; ++i)
+            for (int i = 0; i < paths.Length; ++i)
             {
-                string tmp = t[i];
-                if (tmp.Length > 0 && '~' == tmp[0])
+                string segment = paths[i];
+                if (segment.Length > 0 && '~' == segment[0])
                 {
                     if (null == lastFullPathBase)
                     {
                         if (null == lastFullPath)
                         {
-                            throw new InvalidTargetException(tmp);
+                            throw new InvalidTargetException(segment);
                         }
 
                         int pos = lastFullPath.LastIndexOf('/');
                         if (pos < 0)
                         {
-                            throw new InvalidTargetException(tmp);
+                            throw new InvalidTargetException(segment);
                         }
                         // The base is computed once per full path and reused for the '~' segments
                         // that follow it, until the next full path resets it.
                         lastFullPathBase = lastFullPath.Substring(0, pos);
                     }
-                    t[i] = lastFullPathBase + tmp.Substring(1);
+                    paths[i] = lastFullPathBase + segment.Substring(1);
                 }
                 else
                 {
-                    lastFullPath = t[i];
+                    lastFullPath = paths[i];
                     lastFullPathBase = null;
                 }
             }
-            return t;
+            return paths;
         }
 
         /// <summary>
@@ -1782,9 +1782,9 @@ namespace SOLVEREN {
         {
             Logger.LogToFile(string.Format("**** SHPIO started. Args: '{0}'", String.Join(" ", args)), Logger.Verbosity.info);
             DoDebugWait();
-            EXIT_CODE ignore = _Main(args);
-            Logger.LogToFile(string.Format("**** SHPIO finished. Exit code: {0} ({1})", ignore.ToString(), (int)ignore), Logger.Verbosity.info);
-            return (int)ignore;
+            EXIT_CODE exitCode = _Main(args);
+            Logger.LogToFile(string.Format("**** SHPIO finished. Exit code: {0} ({1})", exitCode.ToString(), (int)exitCode), Logger.Verbosity.info);
+            return (int)exitCode;
         }
 
         #region RegistryGetters

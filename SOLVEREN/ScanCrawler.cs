@@ -589,10 +589,10 @@ namespace SOLVEREN
                             ? (ulong)fileDownloadTime
                             : 1));
 
-                    object ts = inRawPacket.GetAttribute(SBC.FILE_RULECHECK_TIME);
-                    if (ts != null)
+                    object ruleCheckTime = inRawPacket.GetAttribute(SBC.FILE_RULECHECK_TIME);
+                    if (ruleCheckTime != null)
                     {
-                        outRawPacket.AddAttributeQword(SBC.FILE_RULECHECK_TIME, Convert.ToUInt64(ts));
+                        outRawPacket.AddAttributeQword(SBC.FILE_RULECHECK_TIME, Convert.ToUInt64(ruleCheckTime));
                     }
 
                     inRawPacket = SendForScan(outRawPacket, file, version, scData, web);
@@ -762,15 +762,15 @@ namespace SOLVEREN
              */
             ResultAction action = ResultAction.NONE;
 
-            object ra = scanResultsPacket.GetAttribute(SBC.RESULT_ACTION);
-            if (ra == null)
+            object resultAction = scanResultsPacket.GetAttribute(SBC.RESULT_ACTION);
+            if (resultAction == null)
             {
                 // Every engine reply must carry an action. Without one, the reply cannot be acted
                 // on.
                 throw new InvalidDataException("Expected attribute missing in result buffer.");
             }
 
-            SHAREPOINT_SCAN_ACTION scanAction = (SHAREPOINT_SCAN_ACTION)Convert.ToInt32(ra);
+            SHAREPOINT_SCAN_ACTION scanAction = (SHAREPOINT_SCAN_ACTION)Convert.ToInt32(resultAction);
 
             // short version of action used for structured report misc attribute
             Logger.LogDbgToFile(string.Format("File {0}; rule phase {1}, action: {2}",

@@ -257,26 +257,26 @@ namespace SOLVEREN
         {
             // strip login with special SP prefix
             // eg. i:0#.w|domain\login -> domain\login
-            string againstLogin = loginWithPrefix;
+            string login = loginWithPrefix;
             // Matches "i:" or "c:", then "0", any two characters, one claim-type letter and a
             // pipe, plus an optional second pipe-terminated segment; e.g. "i:0#.f|membership|user"
             // loses "i:0#.f|" and then "membership|", leaving "user".
             const string SPLoginRegex = @"^[ic]\:0..[wsmrtcf]\|([^\|]*\|)?";
-            Match regexMatch = Regex.Match(againstLogin, SPLoginRegex, RegexOptions.IgnoreCase);
+            Match regexMatch = Regex.Match(login, SPLoginRegex, RegexOptions.IgnoreCase);
             if (regexMatch.Success)
             {
                 // Only the matched prefix is cut off, so a login without a prefix comes back
                 // unchanged.
-                againstLogin = againstLogin.Substring(regexMatch.Value.Length);
+                login = login.Substring(regexMatch.Value.Length);
             }
 
             // Logs only when something was actually stripped.
-            if (loginWithPrefix != againstLogin)
+            if (loginWithPrefix != login)
             {
-                Logger.LogDbgToFile("StripSPLoginPrefix " + loginWithPrefix + " -> " + againstLogin);
+                Logger.LogDbgToFile("StripSPLoginPrefix " + loginWithPrefix + " -> " + login);
             }
 
-            return againstLogin;
+            return login;
         }
 
         public void Dispose()
